@@ -1,0 +1,7 @@
+namespace PelmeTro.API.Services;
+
+public sealed class StatusMonitoringOptions
+{
+    public const string SectionName = "StatusMonitoring";
+    public int IntervalSeconds { get; set; } = 30;
+}
