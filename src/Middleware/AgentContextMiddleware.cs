@@ -76,5 +76,5 @@ public sealed class AgentContextMiddleware
     }
 
     private static AgentContext ToContext(Agent agent) =>
-        new(agent.Id, agent.AgentUrl, agent.Name, agent.Did, isAuthenticated: true);
+        new(agent.Id, agent.AgentUrl, agent.Name, agent.Did, IsAuthenticated: true);
 }

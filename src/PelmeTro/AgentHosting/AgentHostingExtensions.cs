@@ -102,6 +102,7 @@ public static class AgentHostingExtensions
         var dbPath = options.DatabasePath
                      ?? Environment.GetEnvironmentVariable("PELMETRO_DB_PATH")
                      ?? Path.Combine(options.ContentRootPath ?? ".", "data", "agent.db");
+        options.DatabasePath = dbPath;
 
         services.AddDbContext<PelmeTroDbContext>(
             (sp, db) =>

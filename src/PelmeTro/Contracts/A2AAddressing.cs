@@ -1,0 +1,17 @@
+namespace PelmeTro.Contracts;
+
+/// <summary>Recognises invoke URLs: a hub's /api/agents/{did}/invoke or an agent's own /api/agent/invoke.</summary>
+public static class A2AAddressing
+{
+    public static bool IsInvokeUrl(string? url)
+    {
+        if (!Uri.TryCreate(url, UriKind.Absolute, out var uri)) return false;
+        var path = uri.AbsolutePath.TrimEnd('/');
+        if (path.Equals("/api/agent/invoke", StringComparison.OrdinalIgnoreCase)) return true;
+        var parts = path.Split('/', StringSplitOptions.RemoveEmptyEntries);
+        return parts.Length >= 4
+               && parts[^1].Equals("invoke", StringComparison.OrdinalIgnoreCase)
+               && parts[^3].Equals("agents", StringComparison.OrdinalIgnoreCase)
+               && parts[^4].Equals("api", StringComparison.OrdinalIgnoreCase);
+    }
+}

@@ -1,0 +1,7 @@
+namespace PelmeTro.Domain.Abstractions;
+
+/// <summary>The agent the current request acts for.</summary>
+public interface IAgentContextAccessor
+{
+    IAgentContext? Current { get; set; }
+}

@@ -1,0 +1,8 @@
+namespace PelmeTro.Domain.Export;
+
+public class AgentExportException : Exception
+{
+    public AgentExportException(string message) : base(message)
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace PelmeTro.Domain.Models;
+
+public enum AgentRequestStatus
+{
+    Handled,
+    NotFound,
+    Conflict,
+    InvalidRequest
+}

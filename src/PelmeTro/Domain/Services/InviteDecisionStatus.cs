@@ -1,0 +1,11 @@
+namespace PelmeTro.Domain.Services;
+
+public enum InviteDecisionStatus
+{
+    ProxyNotFound,
+    NoIncomingRequest,
+    SenderNotFound,
+    ReceiverNotFound,
+    Unimplemented,
+    Decided
+}

@@ -1,0 +1,7 @@
+namespace PelmeTro.Shared.DTOs;
+
+public enum MessageDirection
+{
+    Incoming,
+    Outgoing
+}

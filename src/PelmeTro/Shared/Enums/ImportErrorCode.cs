@@ -1,0 +1,7 @@
+namespace PelmeTro.Shared.Enums;
+
+public enum ImportErrorCode
+{
+    ArchiveFormatInvalid,
+    AgentAlreadyExists
+}

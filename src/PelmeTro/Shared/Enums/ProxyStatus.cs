@@ -1,0 +1,11 @@
+namespace PelmeTro.Shared.Enums;
+
+public enum ProxyStatus
+{
+    Sent,
+    Confirmed,
+    Blocked,
+    Rejected,
+    ReverseRejected,
+    Failed
+}
