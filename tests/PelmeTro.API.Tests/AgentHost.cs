@@ -1,0 +1,112 @@
+using System.Net;
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using System.Net.Sockets;
+using System.Text.Json;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.DependencyInjection;
+using PelmeTro.Infrastructure.Data;
+
+namespace PelmeTro.API.Tests;
+
+/// <summary>
+/// One running instance of the program, as Program.cs builds it, on Kestrel at a free loopback port
+/// with its own SQLite file and files folder.
+/// </summary>
+public sealed class AgentHost : WebApplicationFactory<Program>
+{
+    private readonly string _environment;
+    private readonly Dictionary<string, string?> _settings;
+
+    private AgentHost(int port, string environment, IDictionary<string, string?>? settings)
+    {
+        Port = port;
+        BaseUrl = $"http://127.0.0.1:{port}";
+        DataDir = Directory.CreateTempSubdirectory("pelmetro-test-").FullName;
+        _environment = environment;
+        _settings = new Dictionary<string, string?>
+        {
+            ["BaseUrl"] = BaseUrl,
+            ["AgentHosting:DatabasePath"] = Path.Combine(DataDir, "agent.db"),
+            ["AgentHosting:FilesRoot"] = Path.Combine(DataDir, "files"),
+            ["StatusMonitoring:IntervalSeconds"] = "5",
+        };
+        foreach (var (key, value) in settings ?? new Dictionary<string, string?>())
+            _settings[key] = value;
+    }
+
+    public int Port { get; }
+    public string BaseUrl { get; }
+    public string DataDir { get; }
+
+    public static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
+    /// <summary>Starts an instance; <paramref name="port"/> lets a test bring up a peer at an address it already used.</summary>
+    public static AgentHost Start(int? port = null, string environment = "Development",
+        IDictionary<string, string?>? settings = null)
+    {
+        var host = new AgentHost(port ?? FreePort(), environment, settings);
+        host.UseKestrel(o => o.Listen(IPAddress.Loopback, host.Port));
+        host.StartServer();
+        return host;
+    }
+
+    protected override void ConfigureWebHost(IWebHostBuilder builder)
+    {
+        builder.UseEnvironment(_environment);
+        foreach (var (key, value) in _settings)
+            builder.UseSetting(key, value);
+    }
+
+    public HttpClient Client(string? token = null)
+    {
+        var client = new HttpClient { BaseAddress = new Uri(BaseUrl) };
+        if (token is not null)
+            client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
+        return client;
+    }
+
+    /// <summary>First-run setup of this instance's own agent; returns the setup answer (agentId, did, token, recoveryCode).</summary>
+    public async Task<JsonElement> CreateAgentAsync(string name = "Agent", string password = "secret")
+    {
+        using var client = Client();
+        var response = await client.PostAsJsonAsync("/api/agents/create", new { name, password, email = "a@example.org" });
+        response.EnsureSuccessStatusCode();
+        return await response.Content.ReadFromJsonAsync<JsonElement>();
+    }
+
+    public T Db<T>(Func<PelmeTroDbContext, T> query)
+    {
+        using var scope = Services.CreateScope();
+        return query(scope.ServiceProvider.GetRequiredService<PelmeTroDbContext>());
+    }
+
+    protected override void Dispose(bool disposing)
+    {
+        base.Dispose(disposing);
+        try { Directory.Delete(DataDir, recursive: true); } catch (IOException) { }
+    }
+}
+
+public static class Wait
+{
+    /// <summary>Polls until the condition holds or the time is up; returns whether it held.</summary>
+    public static async Task<bool> UntilAsync(Func<Task<bool>> condition, int seconds = 20)
+    {
+        var end = DateTime.UtcNow.AddSeconds(seconds);
+        while (DateTime.UtcNow < end)
+        {
+            if (await condition()) return true;
+            await Task.Delay(250);
+        }
+        return await condition();
+    }
+}
