@@ -162,7 +162,7 @@ public class HubAndPresenceTests
     [Fact]
     public async Task Presence_marks_the_principal_online_on_first_connection_and_offline_after_the_last()
     {
-        using var host = HostWithHub(null);
+        using var host = HostWithHub(null, background: false); // no monitor pushes of its own
         var (id, _, token) = await CreateAsync(host);
         await using var notifications = Connect(host, "/hubs/notifications", token);
         var changes = new List<string>();
