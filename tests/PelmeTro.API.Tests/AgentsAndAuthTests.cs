@@ -41,11 +41,17 @@ public class AgentsAndAuthTests
     }
 
     [Fact]
-    public async Task Setup_is_refused_in_hosted_mode()
+    public async Task Hosted_mode_refuses_setup_and_lists_only_the_callers_agent()
     {
         using var host = AgentHost.Start(settings: new Dictionary<string, string?> { ["AgentHosting:Hosted"] = "true" });
-        var response = await host.Client().PostAsJsonAsync("/api/agents/create", new { name = "A", password = "secret" });
-        Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
+        var http = host.Client();
+        Assert.Equal(HttpStatusCode.BadRequest, (await http.PostAsJsonAsync("/api/agents/create", new { name = "A", password = "secret" })).StatusCode);
+
+        var first = await Json(await http.PostAsJsonAsync("/api/auth/register", new { name = "First", password = "secret" }));
+        await http.PostAsJsonAsync("/api/auth/register", new { name = "Second", password = "secret" });
+        var page = await host.Client(first.GetProperty("token").GetString()).GetFromJsonAsync<JsonElement>("/api/agents");
+        Assert.Equal("First", Assert.Single(page.GetProperty("items").EnumerateArray()).GetProperty("name").GetString());
+        Assert.Equal(0, (await http.GetFromJsonAsync<JsonElement>("/api/agents")).GetProperty("totalCount").GetInt32());
     }
 
     [Fact]
