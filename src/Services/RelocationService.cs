@@ -118,6 +118,10 @@ public sealed class RelocationService
 
         if (archive.Length == 0) return false;
 
+        // The hub's archive is the agent's current state: a stale local copy gives way to it.
+        var stale = await _agents.GetByDidAsync(did, ct);
+        if (stale is not null) await _agents.DeleteAsync(stale, ct);
+
         var result = await _import.ImportAgentAsync(archive, ct);
         if (!result.Success)
         {

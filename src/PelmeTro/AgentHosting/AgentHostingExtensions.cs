@@ -79,6 +79,8 @@ public static class AgentHostingExtensions
 
         services.AddSignalR(signalr =>
             {
+                // The bare string singleton (the base URL) must not be injected into hub method arguments.
+                signalr.DisableImplicitFromServicesParameters = true;
                 signalr.KeepAliveInterval = TimeSpan.FromSeconds(
                     configuration.GetValue<int?>("SignalR:KeepAliveIntervalSeconds") ?? 15);
                 signalr.ClientTimeoutInterval = TimeSpan.FromSeconds(

@@ -3,6 +3,7 @@ using System.Text.Json.Serialization;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.ChangeTracking;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
+using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 using PelmeTro.Contracts;
 using PelmeTro.Domain.Entities;
 
@@ -27,6 +28,12 @@ public class PelmeTroDbContext : DbContext
     public DbSet<RoomParticipant> RoomParticipants => Set<RoomParticipant>();
     public DbSet<RoomMessage> RoomMessages => Set<RoomMessage>();
     public DbSet<FileMetadata> Files => Set<FileMetadata>();
+
+    /// <summary>SQLite keeps no kind: times are stored and read back as UTC.</summary>
+    protected override void ConfigureConventions(ModelConfigurationBuilder configurationBuilder)
+    {
+        configurationBuilder.Properties<DateTime>().HaveConversion<UtcDateTimeConverter>();
+    }
 
     protected override void OnModelCreating(ModelBuilder modelBuilder)
     {
@@ -61,6 +68,10 @@ public class PelmeTroDbContext : DbContext
 
         modelBuilder.Entity<FileMetadata>().HasIndex(f => f.OwnerAgentId);
     }
+
+    private sealed class UtcDateTimeConverter() : ValueConverter<DateTime, DateTime>(
+        v => v.Kind == DateTimeKind.Local ? v.ToUniversalTime() : v,
+        v => DateTime.SpecifyKind(v, DateTimeKind.Utc));
 
     /// <summary>Stores the property as JSON text; changes made in place are detected by comparing the JSON.</summary>
     private static void AsJson<T>(PropertyBuilder<T> property)
