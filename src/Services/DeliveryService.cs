@@ -42,12 +42,15 @@ public class DeliveryService : BackgroundService
         {
             try
             {
-                var pause = Task.Delay(Interval, stoppingToken);
-                var signal = _notifier.WaitAsync(stoppingToken);
-                // WhenAny races the timer against an availability signal; whichever task loses is
-                // left running and is not awaited, and a new delay and wait are created each
-                // iteration.
-                if (await Task.WhenAny(pause, signal) == signal)
+                using var round = CancellationTokenSource.CreateLinkedTokenSource(stoppingToken);
+                var pause = Task.Delay(Interval, round.Token);
+                var signal = _notifier.WaitAsync(round.Token);
+                // WhenAny races the timer against an availability signal; the loser is cancelled, so
+                // an abandoned wait cannot take a later signal, and a new delay and wait are created
+                // each iteration.
+                var winner = await Task.WhenAny(pause, signal);
+                round.Cancel();
+                if (winner == signal || signal.IsCompletedSuccessfully)
                 {
                     // The signal already completed, so this await does not block; it yields the
                     // URL of the agent that came back online.

@@ -104,6 +104,10 @@ public class MessagingTests
             var direct = Outgoing(aId, b.BaseUrl, "direct");
             var relayed = Outgoing(aId, b.BaseUrl + "/api/agent/invoke", "relayed");
             Insert(a, direct, relayed);
+            // As the status monitor does when a partner comes back; the 30 s timer is the fallback.
+            var availability = a.Services.GetRequiredService<PelmeTro.API.Services.IAgentAvailabilityNotifier>();
+            foreach (var url in new[] { direct.PartnerAgentUrl, relayed.PartnerAgentUrl, direct.PartnerAgentUrl, relayed.PartnerAgentUrl })
+                availability.SignalAgentAvailable(url);
 
             Assert.True(await Wait.UntilAsync(() => Task.FromResult(
                 Message(b, direct.Id) != null && Message(b, relayed.Id) != null), 45));
