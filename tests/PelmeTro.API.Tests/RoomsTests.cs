@@ -118,7 +118,10 @@ public class RoomsTests
         Assert.NotNull(pending.InviteNextRetryAt);
 
         using var c = await StartAsync("Carol", port);
-        Assert.True(await Wait.UntilAsync(async () => await RoomAsync(c, id) != null, seconds: 60));
+        // The walker re-sends 30 s after the failure; bring that moment forward instead of waiting it out.
+        a.Host.Db(db => db.Set<RoomParticipant>().Where(p => p.AgentUrl == downUrl)
+            .ExecuteUpdate(s => s.SetProperty(p => p.InviteNextRetryAt, DateTime.UtcNow.AddSeconds(-1))));
+        Assert.True(await Wait.UntilAsync(async () => await RoomAsync(c, id) != null));
         Assert.True(await Wait.UntilAsync(() => Task.FromResult(
             a.Host.Db(db => db.Set<RoomParticipant>().AsNoTracking().Single(p => p.AgentUrl == downUrl)).InviteNextRetryAt == null)));
     }
