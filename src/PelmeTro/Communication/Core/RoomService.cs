@@ -391,9 +391,7 @@ public sealed class RoomService : IRoomService
         var existing = Find(room, info.AgentUrl);
         if (existing == null)
         {
-            var added = NewParticipant(room.Id, info, DateTime.UtcNow);
-            await _rooms.AddParticipantAsync(added, ct);
-            room.Participants.Add(added);
+            await _rooms.AddParticipantAsync(NewParticipant(room.Id, info, DateTime.UtcNow), ct);
             return;
         }
         existing.IsConfirmed = info.IsConfirmed;
