@@ -104,13 +104,15 @@ public class MessagingTests
             var direct = Outgoing(aId, b.BaseUrl, "direct");
             var relayed = Outgoing(aId, b.BaseUrl + "/api/agent/invoke", "relayed");
             Insert(a, direct, relayed);
-            // As the status monitor does when a partner comes back; the 30 s timer is the fallback.
+            // As the status monitor does when a partner comes back (the 30 s timer is slower).
             var availability = a.Services.GetRequiredService<PelmeTro.API.Services.IAgentAvailabilityNotifier>();
-            foreach (var url in new[] { direct.PartnerAgentUrl, relayed.PartnerAgentUrl, direct.PartnerAgentUrl, relayed.PartnerAgentUrl })
-                availability.SignalAgentAvailable(url);
-
-            Assert.True(await Wait.UntilAsync(() => Task.FromResult(
-                Message(b, direct.Id) != null && Message(b, relayed.Id) != null), 45));
+            foreach (var message in new[] { direct, relayed })
+            {
+                availability.SignalAgentAvailable(message.PartnerAgentUrl);
+                Assert.True(await Wait.UntilAsync(() => Task.FromResult(
+                    Message(b, message.Id) != null && Message(a, message.Id)!.DeliveryStatus == DeliveryStatus.Sent), 35));
+                await Task.Delay(300);
+            }
             Assert.Equal(a.BaseUrl, Message(b, relayed.Id)!.PartnerAgentUrl);
             Assert.All(new[] { direct.Id, relayed.Id }, id => Assert.Equal(DeliveryStatus.Sent, Message(a, id)!.DeliveryStatus));
         }
