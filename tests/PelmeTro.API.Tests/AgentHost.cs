@@ -5,6 +5,7 @@ using System.Net.Sockets;
 using System.Text.Json;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Extensions.DependencyInjection;
 using PelmeTro.Infrastructure.Data;
 
@@ -81,6 +82,23 @@ public sealed class AgentHost : WebApplicationFactory<Program>
         var response = await client.PostAsJsonAsync("/api/agents/create", new { name, password, email = "a@example.org" });
         response.EnsureSuccessStatusCode();
         return await response.Content.ReadFromJsonAsync<JsonElement>();
+    }
+
+    /// <summary>
+    /// A browser on /hubs/notifications (the development fallback connects it as the local agent);
+    /// records the first argument of each <paramref name="name"/> event, which has <paramref name="arguments"/> arguments.
+    /// </summary>
+    public async Task<(HubConnection Connection, List<string> Received)> ListenAsync(string name, int arguments = 1)
+    {
+        var connection = new HubConnectionBuilder().WithUrl(BaseUrl + "/hubs/notifications").Build();
+        var received = new List<string>();
+        connection.On(name, Enumerable.Repeat(typeof(object), arguments).ToArray(), args =>
+        {
+            lock (received) received.Add($"{args[0]}");
+            return Task.CompletedTask;
+        });
+        await connection.StartAsync();
+        return (connection, received);
     }
 
     public T Db<T>(Func<PelmeTroDbContext, T> query)

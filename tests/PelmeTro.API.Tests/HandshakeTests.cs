@@ -56,6 +56,8 @@ public class HandshakeTests
         var (a, b) = await PeersAsync();
         using (a) using (b)
         {
+            var (browser, events) = await a.ListenAsync("ProxyStatusChanged");
+            await using var _ = browser;
             var sent = await InviteAsync(a, b.BaseUrl);
             Assert.Equal(HttpStatusCode.Accepted, sent.StatusCode);
             var aProxyId = (await Json(sent)).GetProperty("proxyId").GetGuid();
@@ -79,6 +81,7 @@ public class HandshakeTests
             Assert.Contains(bProxy.OutgoingRelations, r => r.Type == "common" && r.Status == RelationStatus.Active);
             Assert.True(await Wait.UntilAsync(() => Task.FromResult(ProxyFor(a, b.BaseUrl)!.Status == ProxyStatus.Confirmed)));
             Assert.All(ProxyFor(a, b.BaseUrl)!.OutgoingRelations, r => Assert.Equal(RelationStatus.Active, r.Status));
+            Assert.True(await Wait.UntilAsync(() => Task.FromResult(events.Contains(b.BaseUrl)), 5));
 
             var again = await InviteAsync(a, b.BaseUrl);
             Assert.Equal(HttpStatusCode.OK, again.StatusCode);

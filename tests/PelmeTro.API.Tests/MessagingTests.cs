@@ -42,6 +42,8 @@ public class MessagingTests
         var (b, bId) = await AgentAsync("Bob");
         using (b)
         {
+            var (browser, events) = await b.ListenAsync("MessageReceived");
+            await using var _ = browser;
             var id = Guid.NewGuid();
             var response = await b.Client().PostAsJsonAsync("/api/agent/messages/receive",
                 new { messageId = id, fromAgentUrl = "http://127.0.0.1:1", fromAgentName = "Alice", content = "hi", sentAt = DateTime.UtcNow });
@@ -51,6 +53,7 @@ public class MessagingTests
             Assert.Equal((MessageDirection.Incoming, false, "hi", "Alice"), (stored.Direction, stored.IsRead, stored.Content, stored.PartnerAgentName));
             var agent = await b.Client().GetFromJsonAsync<JsonElement>($"/api/agents/{bId}");
             Assert.Equal(1, agent.GetProperty("unreadMessagesCount").GetInt32());
+            Assert.True(await Wait.UntilAsync(() => Task.FromResult(events.Contains("http://127.0.0.1:1")), 5));
 
             // The same id again is kept as another message under a fresh id.
             await b.Client().PostAsJsonAsync("/api/agent/messages/receive", new { messageId = id, fromAgentUrl = "http://127.0.0.1:1", content = "again" });

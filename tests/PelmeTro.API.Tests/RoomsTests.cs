@@ -101,8 +101,11 @@ public class RoomsTests
         using var a = await StartAsync("Alice");
         using var b = await StartAsync("Bob");
         var id = await CreateRoomAsync(a);
+        var (browser, events) = await b.Host.ListenAsync("RoomInvite", 2);
+        await using var _ = browser;
 
         (await PostAsync(a, $"/api/rooms/{id}/invite", new { agentUrl = b.Url, name = "Bob" })).EnsureSuccessStatusCode();
+        Assert.True(await Wait.UntilAsync(() => Task.FromResult(events.Contains($"{id}")), 5));
         var copy = (await RoomAsync(b, id))!.Value;
         Assert.False(copy.GetProperty("isOwner").GetBoolean());
         Assert.False(copy.GetProperty("isAccepted").GetBoolean());
