@@ -75,6 +75,27 @@ public class HubAndPresenceTests
     }
 
     [Fact]
+    public async Task Invite_by_did_goes_to_the_primary_endpoint_of_the_hub_ddo()
+    {
+        using var hub = HubStandIn.Start();
+        using var a = HostWithHub(hub);
+        using var b = HostWithHub(hub);
+        var (id, did, _) = await CreateAsync(a);
+        await b.CreateAgentAsync("Bob");
+        (await a.Client().PostAsJsonAsync($"/api/agents/{id}/mode", new { mode = "integrated" })).EnsureSuccessStatusCode();
+
+        var sent = await b.Client().PostAsJsonAsync("/api/handshake/invite", new { fromAgentUrl = b.BaseUrl, toAgentDid = did });
+        Assert.Equal(HttpStatusCode.Accepted, sent.StatusCode);
+        var invokeUrl = $"{hub.BaseUrl}/api/agents/{did}/invoke";
+        Assert.Equal(ProxyStatus.Sent, b.Db(db => db.Proxies.Single(p => p.AgentUrl == invokeUrl)).Status);
+        var call = Assert.Single(hub.State.Inbox[did]);
+        Assert.Equal(("https://pelmetro.org/a2a/handshake/1.0/invite", b.BaseUrl), (call.Type, call.FromUrl));
+
+        var unknown = await b.Client().PostAsJsonAsync("/api/handshake/invite", new { fromAgentUrl = b.BaseUrl, toAgentDid = "did:pelmetro:none" });
+        Assert.Equal(HttpStatusCode.NotFound, unknown.StatusCode);
+    }
+
+    [Fact]
     public async Task Integrated_mode_without_a_hub_keeps_the_agents_own_url_as_primary()
     {
         using var host = HostWithHub(null);
@@ -90,19 +111,23 @@ public class HubAndPresenceTests
     {
         using var hub = HubStandIn.Start();
         using var a = HostWithHub(hub);
+        using var b = HostWithHub(hub);
         var (id, did, _) = await CreateAsync(a);
+        // B keeps an older copy of the agent; relocating from the hub replaces it with the hub's archive.
+        using (var form = new MultipartFormDataContent { { new ByteArrayContent(await a.Client().GetByteArrayAsync($"/api/agents/{id}/export")), "file", "agent.zip" } })
+            (await b.Client().PostAsync("/api/agents/import", form)).EnsureSuccessStatusCode();
+        (await a.Client().PutAsJsonAsync($"/api/agents/{id}", new { name = "Alice Moved", type = "person" })).EnsureSuccessStatusCode();
+
         var to = await a.Client().PostAsJsonAsync($"/api/agents/{id}/relocate", new { direction = "toHub" });
         Assert.Equal(HttpStatusCode.OK, to.StatusCode);
         Assert.True(hub.State.Archives.ContainsKey(did));
         Assert.Equal(HttpStatusCode.NotFound, (await a.Client().GetAsync($"/api/agents/{id}")).StatusCode);
 
-        // The HTTP action needs the agent to be local for fromHub, so the move back is driven through the service.
-        using var b = HostWithHub(hub);
-        using (var scope = b.Services.CreateScope())
-            Assert.True(await scope.ServiceProvider.GetRequiredService<RelocationService>().RelocateFromHubAsync(did));
+        var from = await b.Client().PostAsJsonAsync($"/api/agents/{id}/relocate", new { direction = "fromHub" });
+        Assert.Equal(HttpStatusCode.OK, from.StatusCode);
         var back = await b.Client().GetFromJsonAsync<JsonElement>($"/api/agents/{id}");
-        Assert.Equal(b.BaseUrl, back.GetProperty("agentUrl").GetString());
-        Assert.Equal("autonomous", back.GetProperty("mode").GetString());
+        Assert.Equal(("Alice Moved", b.BaseUrl, "autonomous"),
+            (back.GetProperty("name").GetString(), back.GetProperty("agentUrl").GetString(), back.GetProperty("mode").GetString()));
         Assert.Equal(b.BaseUrl, Primary(await b.Client().GetFromJsonAsync<JsonElement>($"/api/agents/{id}/ddo")));
         Assert.False(hub.State.Archives.ContainsKey(did));
     }

@@ -171,7 +171,7 @@ public class RoomsTests
         Assert.True(await Wait.UntilAsync(async () => (await MessagesAsync(a, id)).Contains("from Carol") && (await MessagesAsync(b, id)).Contains("from Carol")));
 
         var feed = (await GetAsync(a, "/api/rooms/unified")).EnumerateArray().ToList();
-        Assert.Equal(new[] { ("room", "from Carol", false), ("direct", "direct", false) },
+        Assert.Equal(new (string?, string?, bool)[] { ("room", "from Carol", false), ("direct", "direct", false) },
             feed.Select(m => (m.GetProperty("kind").GetString(), m.GetProperty("content").GetString(), m.GetProperty("isOutgoing").GetBoolean())));
         Assert.Equal(id, feed[0].GetProperty("roomId").GetGuid());
     }
