@@ -227,6 +227,17 @@ public class HubAndPresenceTests
         await connection.InvokeAsync("SendNotification", "hello", null, "🔔", null, null);
         var received = await got.Task.WaitAsync(TimeSpan.FromSeconds(10));
         Assert.Equal((title, "hello"), received);
+
+        // A notification for one connection reaches only that one.
+        await using var other = Connect(host, "/hubs/notifications", token, language);
+        var mine = new List<string>();
+        var theirs = new TaskCompletionSource<string>();
+        connection.On<string, string, string, string?>("Notification", (_, m, _, _) => { lock (mine) mine.Add(m); });
+        other.On<string, string, string, string?>("Notification", (_, m, _, _) => theirs.TrySetResult(m));
+        await other.StartAsync();
+        await connection.InvokeAsync("SendNotification", "only you", "Title", "🔔", other.ConnectionId, null);
+        Assert.Equal("only you", await theirs.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+        lock (mine) Assert.DoesNotContain("only you", mine);
     }
 
     [Fact]
