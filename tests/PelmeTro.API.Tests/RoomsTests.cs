@@ -189,6 +189,10 @@ public class RoomsTests
         var principalLastSeen = bob.GetProperty("principalLastSeen").GetDateTime();
         Assert.InRange(DateTime.UtcNow - principalLastSeen.ToUniversalTime(), TimeSpan.FromMinutes(19), TimeSpan.FromMinutes(21));
         Assert.False(bob.GetProperty("isPrincipalOnline").GetBoolean());
+        // The refresh also ran the status monitor's probe of the refreshing agent itself.
+        var self = await GetAsync(a, "/api/agents/me");
+        Assert.True(self.GetProperty("isOnline").GetBoolean());
+        Assert.NotEqual(JsonValueKind.Null, self.GetProperty("lastSeen").ValueKind);
     }
 
     [Fact]
