@@ -242,6 +242,22 @@ public class AccountAndFilesTests
         Assert.Equal(HttpStatusCode.Unauthorized, (await host.Client().GetAsync("/api/storage/usage")).StatusCode);
     }
 
+    [Fact]
+    public async Task Storage_usage_in_hosted_mode_counts_only_the_callers_rows()
+    {
+        using var host = AgentHost.Start(settings: new Dictionary<string, string?> { ["AgentHosting:Hosted"] = "true" });
+        var ann = host.Client(await RegisterAsync(host, "Ann"));
+        var bob = host.Client(await RegisterAsync(host, "Bob"));
+        async Task<long> DbBytes() => (await ann.GetFromJsonAsync<JsonElement>("/api/storage/usage")).GetProperty("dbBytes").GetInt64();
+
+        var before = await DbBytes();
+        Assert.True(before > 0);
+        (await bob.PostAsync("/api/files/upload", Multipart(new byte[10], "b.bin", "application/octet-stream"))).EnsureSuccessStatusCode();
+        Assert.Equal(before, await DbBytes());
+        (await ann.PostAsync("/api/files/upload", Multipart(new byte[10], "a.bin", "application/octet-stream"))).EnsureSuccessStatusCode();
+        Assert.True(await DbBytes() > before);
+    }
+
     [Theory]
     [InlineData(-60, false)]
     [InlineData(3600, true)]
