@@ -55,11 +55,8 @@ public sealed class RoomRepository : IRoomRepository
         await _db.SaveChangesAsync(cancellationToken);
     }
 
-    public async Task UpdateAsync(Room room, CancellationToken cancellationToken = default)
-    {
-        if (_db.Entry(room).State == EntityState.Detached) Rooms.Update(room);
-        await _db.SaveChangesAsync(cancellationToken);
-    }
+    public Task UpdateAsync(Room room, CancellationToken cancellationToken = default) =>
+        UrlKey.SaveAsync(_db, room, cancellationToken);
 
     public async Task DeleteAsync(Room room, CancellationToken cancellationToken = default)
     {
@@ -73,11 +70,8 @@ public sealed class RoomRepository : IRoomRepository
         await _db.SaveChangesAsync(cancellationToken);
     }
 
-    public async Task UpdateParticipantAsync(RoomParticipant participant, CancellationToken cancellationToken = default)
-    {
-        if (_db.Entry(participant).State == EntityState.Detached) Participants.Update(participant);
-        await _db.SaveChangesAsync(cancellationToken);
-    }
+    public Task UpdateParticipantAsync(RoomParticipant participant, CancellationToken cancellationToken = default) =>
+        UrlKey.SaveAsync(_db, participant, cancellationToken);
 
     public async Task RemoveParticipantAsync(RoomParticipant participant, CancellationToken cancellationToken = default)
     {
