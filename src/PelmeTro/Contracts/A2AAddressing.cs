@@ -3,6 +3,10 @@ namespace PelmeTro.Contracts;
 /// <summary>Recognises invoke URLs: a hub's /api/agents/{did}/invoke or an agent's own /api/agent/invoke.</summary>
 public static class A2AAddressing
 {
+    /// <summary>Agent URLs are the same when they differ only in case or a trailing '/'.</summary>
+    public static bool SameUrl(string? a, string? b) =>
+        string.Equals(a?.Trim().TrimEnd('/'), b?.Trim().TrimEnd('/'), StringComparison.OrdinalIgnoreCase);
+
     public static bool IsInvokeUrl(string? url)
     {
         if (!Uri.TryCreate(url, UriKind.Absolute, out var uri)) return false;

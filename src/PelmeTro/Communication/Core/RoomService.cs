@@ -1,3 +1,4 @@
+using PelmeTro.Contracts;
 using Microsoft.Extensions.Logging;
 using PelmeTro.API.Abstractions;
 using PelmeTro.API.Hubs;
@@ -72,7 +73,7 @@ public sealed class RoomService : IRoomService
             feed.AddRange((await _rooms.GetMessagesAsync(room.Id, ct)).Select(m => new UnifiedMessageDto
             {
                 Kind = "room", Id = m.Id, RoomId = room.Id, RoomName = room.Name, PartnerAgentUrl = m.SenderAgentUrl,
-                PartnerName = m.SenderName, IsOutgoing = SameUrl(m.SenderAgentUrl, agent.AgentUrl), Content = m.Content, SentAt = m.SentAt
+                PartnerName = m.SenderName, IsOutgoing = A2AAddressing.SameUrl(m.SenderAgentUrl, agent.AgentUrl), Content = m.Content, SentAt = m.SentAt
             }));
         feed.AddRange((await _messages.GetByAgentIdAsync(agentId, ct)).Select(m => new UnifiedMessageDto
         {
@@ -117,7 +118,7 @@ public sealed class RoomService : IRoomService
     {
         var (agent, room) = await LoadAsync(agentId, request.RoomId, ct);
         if (agent == null || room == null || !IsOwner(room, agent) || string.IsNullOrWhiteSpace(request.AgentUrl)
-            || SameUrl(request.AgentUrl, agent.AgentUrl)) return null;
+            || A2AAddressing.SameUrl(request.AgentUrl, agent.AgentUrl)) return null;
         var participant = Find(room, request.AgentUrl);
         if (participant?.IsConfirmed == true) return ToDto(room, agent);
         if (participant == null)
@@ -173,7 +174,7 @@ public sealed class RoomService : IRoomService
         var (agent, room) = await LoadAsync(agentId, request.RoomId, ct);
         if (agent == null || room == null || !IsOwner(room, agent)) return null;
         var target = Find(room, request.AgentUrl);
-        if (target == null || target.Role == OwnerRole || SameUrl(target.AgentUrl, agent.AgentUrl)) return null;
+        if (target == null || target.Role == OwnerRole || A2AAddressing.SameUrl(target.AgentUrl, agent.AgentUrl)) return null;
         await _rooms.RemoveParticipantAsync(target, ct);
         room.Participants.Remove(target);
         var dto = new RoomRemoveA2ADto { RoomId = room.Id, AgentUrl = target.AgentUrl, ByAgentUrl = agent.AgentUrl };
@@ -188,7 +189,7 @@ public sealed class RoomService : IRoomService
         var (agent, room) = await LoadAsync(agentId, roomId, ct);
         if (agent == null || room == null || IsOwner(room, agent)) return false;
         var others = ConfirmedOthers(room, agent.AgentUrl);
-        if (!others.Any(u => SameUrl(u, room.OwnerAgentUrl))) others.Add(room.OwnerAgentUrl);
+        if (!others.Any(u => A2AAddressing.SameUrl(u, room.OwnerAgentUrl))) others.Add(room.OwnerAgentUrl);
         await _rooms.DeleteAsync(room, ct);
         var dto = new RoomLeaveA2ADto { RoomId = roomId, AgentUrl = agent.AgentUrl };
         foreach (var url in others)
@@ -201,7 +202,7 @@ public sealed class RoomService : IRoomService
     {
         var (agent, room) = await LoadAsync(agentId, roomId, ct);
         if (agent == null || room == null || !IsOwner(room, agent)) return false;
-        var others = room.Participants.Where(p => !SameUrl(p.AgentUrl, agent.AgentUrl)).Select(p => p.AgentUrl).ToList();
+        var others = room.Participants.Where(p => !A2AAddressing.SameUrl(p.AgentUrl, agent.AgentUrl)).Select(p => p.AgentUrl).ToList();
         await _rooms.DeleteAsync(room, ct);
         var dto = new RoomDeleteA2ADto { RoomId = roomId, OwnerAgentUrl = room.OwnerAgentUrl };
         foreach (var url in others)
@@ -235,7 +236,7 @@ public sealed class RoomService : IRoomService
     public async Task<bool> ReceiveInviteAsync(string localDid, RoomInviteA2ADto dto, CancellationToken ct = default)
     {
         var agent = await _agents.GetByDidAsync(localDid, ct);
-        if (agent == null || dto.RoomId == Guid.Empty || SameUrl(dto.OwnerAgentUrl, agent.AgentUrl)) return false;
+        if (agent == null || dto.RoomId == Guid.Empty || A2AAddressing.SameUrl(dto.OwnerAgentUrl, agent.AgentUrl)) return false;
         if (await _rooms.GetForAgentAsync(agent.Id, dto.RoomId, ct) != null) return true;
         var now = DateTime.UtcNow;
         var room = new Room { Id = dto.RoomId, AgentId = agent.Id, Name = dto.RoomName, OwnerAgentUrl = dto.OwnerAgentUrl, CreatedAt = now };
@@ -266,7 +267,7 @@ public sealed class RoomService : IRoomService
         if (!string.IsNullOrWhiteSpace(dto.Name)) member.Name = dto.Name;
         await _rooms.UpdateParticipantAsync(member, ct);
         var added = new RoomMemberAddedA2ADto { RoomId = room!.Id, Participant = ToInfo(member) };
-        foreach (var url in ConfirmedOthers(room, agent!.AgentUrl).Where(u => !SameUrl(u, member.AgentUrl)))
+        foreach (var url in ConfirmedOthers(room, agent!.AgentUrl).Where(u => !A2AAddressing.SameUrl(u, member.AgentUrl)))
             await _sender.SendMemberAddedAsync(url, added, ct);
         return true;
     }
@@ -292,8 +293,8 @@ public sealed class RoomService : IRoomService
     public async Task<bool> ReceiveRemoveAsync(string localDid, RoomRemoveA2ADto dto, CancellationToken ct = default)
     {
         var (agent, room) = await LoadByDidAsync(localDid, dto.RoomId, ct);
-        if (room == null || !SameUrl(dto.ByAgentUrl, room.OwnerAgentUrl) || IsOwner(room, agent!)) return false;
-        if (SameUrl(dto.AgentUrl, agent!.AgentUrl))
+        if (room == null || !A2AAddressing.SameUrl(dto.ByAgentUrl, room.OwnerAgentUrl) || IsOwner(room, agent!)) return false;
+        if (A2AAddressing.SameUrl(dto.AgentUrl, agent!.AgentUrl))
             await _rooms.DeleteAsync(room, ct);
         else if (Find(room, dto.AgentUrl) is { } removed)
             await _rooms.RemoveParticipantAsync(removed, ct);
@@ -304,7 +305,7 @@ public sealed class RoomService : IRoomService
     public async Task<bool> ReceiveDeleteAsync(string localDid, RoomDeleteA2ADto dto, CancellationToken ct = default)
     {
         var (agent, room) = await LoadByDidAsync(localDid, dto.RoomId, ct);
-        if (room == null || !SameUrl(dto.OwnerAgentUrl, room.OwnerAgentUrl) || IsOwner(room, agent!)) return false;
+        if (room == null || !A2AAddressing.SameUrl(dto.OwnerAgentUrl, room.OwnerAgentUrl) || IsOwner(room, agent!)) return false;
         await _rooms.DeleteAsync(room, ct);
         return true;
     }
@@ -336,8 +337,8 @@ public sealed class RoomService : IRoomService
     public async Task<bool> ReceiveHistoryResponseAsync(string localDid, RoomHistoryResponseA2ADto dto, CancellationToken ct = default)
     {
         var (agent, room) = await LoadByDidAsync(localDid, dto.RoomId, ct);
-        if (room == null || !SameUrl(dto.FromAgentUrl, room.OwnerAgentUrl)) return false;
-        foreach (var info in dto.Participants.Where(p => !SameUrl(p.AgentUrl, agent!.AgentUrl)))
+        if (room == null || !A2AAddressing.SameUrl(dto.FromAgentUrl, room.OwnerAgentUrl)) return false;
+        foreach (var info in dto.Participants.Where(p => !A2AAddressing.SameUrl(p.AgentUrl, agent!.AgentUrl)))
             await MergeParticipantAsync(room, info, ct);
         foreach (var m in dto.Messages)
             await _rooms.AddMessageAsync(FromA2A(m), ct);
@@ -402,14 +403,12 @@ public sealed class RoomService : IRoomService
 
     /// <summary>URLs of the confirmed participants other than the local agent, taken before the copy changes.</summary>
     private static List<string> ConfirmedOthers(Room room, string selfUrl)
-        => room.Participants.Where(p => p.IsConfirmed && !SameUrl(p.AgentUrl, selfUrl)).Select(p => p.AgentUrl).ToList();
+        => room.Participants.Where(p => p.IsConfirmed && !A2AAddressing.SameUrl(p.AgentUrl, selfUrl)).Select(p => p.AgentUrl).ToList();
 
-    private static bool SameUrl(string? a, string? b)
-        => string.Equals(a?.Trim().TrimEnd('/'), b?.Trim().TrimEnd('/'), StringComparison.OrdinalIgnoreCase);
 
-    private static RoomParticipant? Find(Room room, string? url) => room.Participants.FirstOrDefault(p => SameUrl(p.AgentUrl, url));
+    private static RoomParticipant? Find(Room room, string? url) => room.Participants.FirstOrDefault(p => A2AAddressing.SameUrl(p.AgentUrl, url));
 
-    private static bool IsOwner(Room room, Agent agent) => SameUrl(room.OwnerAgentUrl, agent.AgentUrl);
+    private static bool IsOwner(Room room, Agent agent) => A2AAddressing.SameUrl(room.OwnerAgentUrl, agent.AgentUrl);
 
     private static RoomDto ToDto(Room room, Agent agent) => new()
     {

@@ -243,7 +243,7 @@ public class HandshakeEngine
             return AgentRequestResult.Invalid("OldAgentUrl and NewAgentUrl are required");
 
         var proxies = (await _proxies.GetByAgentIdAsync(agent.Id, 0, 1000, ct))
-            .Where(p => SameUrl(p.AgentUrl, dto.OldAgentUrl)).ToList();
+            .Where(p => A2AAddressing.SameUrl(p.AgentUrl, dto.OldAgentUrl)).ToList();
         if (proxies.Count == 0) return AgentRequestResult.NotFound($"No proxy for '{dto.OldAgentUrl}'");
 
         foreach (var proxy in proxies)
@@ -289,8 +289,6 @@ public class HandshakeEngine
         return uri.IsDefaultPort ? $"{uri.Scheme}://{uri.Host}" : $"{uri.Scheme}://{uri.Host}:{uri.Port}";
     }
 
-    private static bool SameUrl(string? a, string? b) =>
-        string.Equals(a?.TrimEnd('/'), b?.TrimEnd('/'), StringComparison.OrdinalIgnoreCase);
 
     private static bool SameType(string a, string b) =>
         string.Equals(RelationType.Normalize(a), RelationType.Normalize(b), StringComparison.Ordinal);
