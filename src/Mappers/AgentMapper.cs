@@ -153,7 +153,7 @@ public class AgentMapper : IAgentMapper
     {
         if (!props.TryGetValue(key, out var v))
             return null;
-        if (v is List<object> boxed)
+        if (v is IEnumerable<object> boxed)
             return boxed.Select(o => o?.ToString() ?? "").Where(s => !string.IsNullOrWhiteSpace(s)).ToList();
         if (v is System.Text.Json.JsonElement el && el.ValueKind == System.Text.Json.JsonValueKind.Array)
         {

@@ -100,6 +100,7 @@ public class AgentsAndAuthTests
         Assert.Equal("Al", human.GetProperty("shortName").GetString());
         Assert.Equal("Lawyer", human.GetProperty("description").GetString());
         Assert.Equal("law", human.GetProperty("competencies")[0].GetString());
+        Assert.Equal("advice", human.GetProperty("services")[0].GetString());
         Assert.True(human.GetProperty("avatarIsLandscape").GetBoolean());
         Assert.Equal("Alice B", card.GetProperty("principalName").GetString());
     }

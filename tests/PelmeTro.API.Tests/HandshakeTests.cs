@@ -57,7 +57,9 @@ public class HandshakeTests
         using (a) using (b)
         {
             var (browser, events) = await a.ListenAsync("ProxyStatusChanged");
+            var (bBrowser, bEvents) = await b.ListenAsync("ProxyStatusChanged");
             await using var _ = browser;
+            await using var __ = bBrowser;
             var sent = await InviteAsync(a, b.BaseUrl);
             Assert.Equal(HttpStatusCode.Accepted, sent.StatusCode);
             var aProxyId = (await Json(sent)).GetProperty("proxyId").GetGuid();
@@ -66,6 +68,7 @@ public class HandshakeTests
             var bProxy = ProxyFor(b, a.BaseUrl)!;
             var request = Assert.Single(bProxy.IncomingRelations);
             Assert.Equal((RelationStatus.Requested, aProxyId.ToString()), (request.Status, request.RemoteRelationId));
+            Assert.True(await Wait.UntilAsync(() => Task.FromResult(bEvents.Contains(a.BaseUrl)), 5));
 
             var resent = await InviteAsync(a, b.BaseUrl);
             Assert.Equal(HttpStatusCode.Accepted, resent.StatusCode);
@@ -205,12 +208,15 @@ public class HandshakeTests
             await RespondAsync(b, ProxyFor(b, a.BaseUrl)!.Id, "accept");
             var aId = a.Db(db => db.Agents.Single().Id);
             var newUrl = $"http://127.0.0.1:{AgentHost.FreePort()}";
+            var (browser, events) = await b.ListenAsync("ProxyStatusChanged");
+            await using var _ = browser;
 
             var changed = await a.Client().PostAsJsonAsync($"/api/agents/{aId}/change-uri", new { newAgentUrl = newUrl });
             Assert.Equal(HttpStatusCode.OK, changed.StatusCode);
             var proxy = ProxyFor(b, newUrl)!;
             Assert.Equal(newUrl, proxy.CybercardCache.AgentUrl);
             Assert.Null(ProxyFor(b, a.BaseUrl));
+            Assert.True(await Wait.UntilAsync(() => Task.FromResult(events.Contains(newUrl)), 5));
         }
     }
 

@@ -213,6 +213,22 @@ public class HubAndPresenceTests
         Assert.True(await Wait.UntilAsync(() => Task.FromResult(Count() == 2)));
     }
 
+    [Fact]
+    public async Task Presence_keeps_a_connected_principal_online_past_the_online_window()
+    {
+        using var host = HostWithHub(null);
+        var (id, _, token) = await CreateAsync(host);
+        await using var presence = Connect(host, "/hubs/presence", token);
+        await presence.StartAsync();
+        async Task<bool> Online() => (await host.Client().GetFromJsonAsync<JsonElement>($"/api/agents/{id}/status"))
+            .GetProperty("isPrincipalOnline").GetBoolean();
+        Assert.True(await Wait.UntilAsync(Online));
+
+        // The browser stays open while the last recorded activity falls out of the online window.
+        host.Db(db => { db.Agents.Single().PrincipalLastSeen = DateTime.UtcNow - PrincipalStatusService.OnlineWindow - TimeSpan.FromMinutes(1); return db.SaveChanges(); });
+        Assert.True(await Wait.UntilAsync(Online, 15));
+    }
+
     [Theory]
     [InlineData("en", "Notification")]
     [InlineData("ru", "Уведомление")]

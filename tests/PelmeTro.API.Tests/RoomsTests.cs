@@ -150,6 +150,36 @@ public class RoomsTests
     }
 
     [Fact]
+    public async Task Members_accepting_at_once_end_with_the_same_confirmed_members_and_messages_flow()
+    {
+        using var a = await StartAsync("Alice");
+        using var b = await StartAsync("Bob");
+        using var c = await StartAsync("Carol");
+        var rooms = new List<Guid>();
+        for (var i = 0; i < 8; i++)
+        {
+            var id = await CreateRoomAsync(a);
+            foreach (var m in new[] { b, c })
+                (await PostAsync(a, $"/api/rooms/{id}/invite", new { agentUrl = m.Url, name = m.Url })).EnsureSuccessStatusCode();
+            rooms.Add(id);
+        }
+        await Task.WhenAll(rooms.SelectMany(id => new[] { b, c }.Select(m => PostAsync(m, $"/api/rooms/{id}/accept"))));
+
+        foreach (var id in rooms)
+        {
+            foreach (var p in new[] { a, b, c })
+                Assert.True(await Wait.UntilAsync(async () =>
+                {
+                    var all = (await GetAsync(p, $"/api/rooms/{id}/participants")).EnumerateArray().ToList();
+                    return all.Count == 3 && all.All(x => x.GetProperty("isConfirmed").GetBoolean());
+                }, 10), $"{p.Url} in room {id}");
+            (await PostAsync(b, $"/api/rooms/{id}/message", new { content = "from Bob" })).EnsureSuccessStatusCode();
+            (await PostAsync(c, $"/api/rooms/{id}/message", new { content = "from Carol" })).EnsureSuccessStatusCode();
+            Assert.True(await Wait.UntilAsync(async () => (await MessagesAsync(c, id)).Contains("from Bob") && (await MessagesAsync(b, id)).Contains("from Carol")));
+        }
+    }
+
+    [Fact]
     public async Task A_message_reaches_every_confirmed_participant_and_the_unified_feed_is_newest_first()
     {
         using var a = await StartAsync("Alice");

@@ -22,10 +22,10 @@ public sealed class AgentInvokeDispatcher : IRequestHandler
     private readonly ICommunicator _communicator;
     private readonly ILogger<AgentInvokeDispatcher> _logger;
     private readonly IRoomService _rooms;
-    private readonly INotificationPort? _notifications;
     private readonly IHandshakeResponseSender _responseSender;
     private readonly Dictionary<string, Func<string, CancellationToken, Task<AgentRequestResult>>> _routes;
 
+    /// <param name="notifications">Not used: the handshake engine pushes through the registered port.</param>
     public AgentInvokeDispatcher(string did, string name, HandshakeEngine handshake, ICommunicator communicator, ILogger<AgentInvokeDispatcher> logger, IRoomService rooms, INotificationPort? notifications, IHandshakeResponseSender responseSender)
     {
         _did = did;
@@ -34,7 +34,6 @@ public sealed class AgentInvokeDispatcher : IRequestHandler
         _communicator = communicator;
         _logger = logger;
         _rooms = rooms;
-        _notifications = notifications;
         _responseSender = responseSender;
         _routes = new(StringComparer.OrdinalIgnoreCase)
         {
@@ -42,7 +41,7 @@ public sealed class AgentInvokeDispatcher : IRequestHandler
             [A2A + "handshake/1.0/response"] = Route<AgentResponseCallbackDto>((d, ct) => _handshake.ApplyResponseCallbackAsync(_did, d, ct)),
             [A2A + "relations/1.0/request"] = Route<RelationRequestCallbackDto>((d, ct) => _handshake.ReceiveRelationRequestAsync(_did, d, ct)),
             [A2A + "relations/1.0/response"] = Route<RelationResponseCallbackDto>((d, ct) => _handshake.ReceiveRelationResponseAsync(_did, d, ct)),
-            [A2A + "identity/1.0/uri-changed"] = Route<AgentUriChangeDto>(ApplyUriChangeAsync),
+            [A2A + "identity/1.0/uri-changed"] = Route<AgentUriChangeDto>((d, ct) => _handshake.ApplyUriChangeAsync(_did, d, ct)),
             [A2A + "messaging/1.0/relay"] = Route<AgentMessageDto>((d, ct) => _communicator.ReceiveAsync(_did, d, ct)),
             [A2A + "messaging/1.0/read-receipt"] = Route<ReadReceiptDto>((d, ct) => _communicator.ApplyReadReceiptAsync(_did, d, ct)),
             [A2A + "rooms/1.0/invite"] = Room<RoomInviteA2ADto>(_rooms.ReceiveInviteAsync),
@@ -78,17 +77,6 @@ public sealed class AgentInvokeDispatcher : IRequestHandler
             _logger.LogInformation("Agent {Name}: invite from confirmed {Url}, answering accept", _name, dto.FromAgentUrl);
             await _responseSender.SendResponseAsync(dto.FromAgentUrl, accept, ct);
         }
-        else if (result.Handled)
-        {
-            _notifications?.ProxyStatusChanged(dto.FromAgentUrl);
-        }
-        return result;
-    }
-
-    private async Task<AgentRequestResult> ApplyUriChangeAsync(AgentUriChangeDto dto, CancellationToken ct)
-    {
-        var result = await _handshake.ApplyUriChangeAsync(_did, dto, ct);
-        if (result.Handled) _notifications?.ProxyStatusChanged(dto.NewAgentUrl);
         return result;
     }
 

@@ -20,6 +20,11 @@ public sealed class RoomService : IRoomService
     private const string MemberRole = "member";
     /// <summary>Delay before the invite walker re-sends an undelivered invite.</summary>
     private static readonly TimeSpan InviteRetryDelay = TimeSpan.FromSeconds(30);
+    /// <summary>
+    /// Room events that change a copy's participants or messages are applied one at a time, each on a
+    /// fresh load, so none works on a snapshot taken before another's change. Nothing is sent under it.
+    /// </summary>
+    private static readonly SemaphoreSlim CopyGate = new(1, 1);
 
     private readonly IRoomRepository _rooms;
     private readonly IAgentRepository _agents;
@@ -250,44 +255,55 @@ public sealed class RoomService : IRoomService
         return true;
     }
 
-    /// <summary>On the owner: confirms the member and announces it to the other confirmed members.</summary>
+    /// <summary>
+    /// On the owner: confirms the member and announces it to the other confirmed members. Of two
+    /// members accepting at once, the later one sees the earlier confirmed and is announced to it;
+    /// the earlier one learns of the later from its history request.
+    /// </summary>
     public async Task<bool> ReceiveInviteResponseAsync(string localDid, RoomInviteResponseA2ADto dto, CancellationToken ct = default)
     {
-        var (agent, room) = await LoadByDidAsync(localDid, dto.RoomId, ct);
-        var member = room == null ? null : Find(room, dto.AgentUrl);
-        if (member == null || !IsOwner(room!, agent!) || member.Role == OwnerRole) return false;
-        if (!dto.Accepted)
+        var announce = await OneAtATimeAsync<(RoomMemberAddedA2ADto Added, List<string> To)?>(async () =>
         {
-            await _rooms.RemoveParticipantAsync(member, ct);
-            return true;
-        }
-        member.IsConfirmed = true;
-        member.InviteNextRetryAt = null;
-        member.InviteWasDelayed = false;
-        if (!string.IsNullOrWhiteSpace(dto.Name)) member.Name = dto.Name;
-        await _rooms.UpdateParticipantAsync(member, ct);
-        var added = new RoomMemberAddedA2ADto { RoomId = room!.Id, Participant = ToInfo(member) };
-        foreach (var url in ConfirmedOthers(room, agent!.AgentUrl).Where(u => !A2AAddressing.SameUrl(u, member.AgentUrl)))
+            var (agent, room) = await LoadByDidAsync(localDid, dto.RoomId, ct);
+            var member = room == null ? null : Find(room, dto.AgentUrl);
+            if (member == null || !IsOwner(room!, agent!) || member.Role == OwnerRole) return null;
+            if (!dto.Accepted)
+            {
+                await _rooms.RemoveParticipantAsync(member, ct);
+                return (new RoomMemberAddedA2ADto(), new List<string>());
+            }
+            member.IsConfirmed = true;
+            member.InviteNextRetryAt = null;
+            member.InviteWasDelayed = false;
+            if (!string.IsNullOrWhiteSpace(dto.Name)) member.Name = dto.Name;
+            await _rooms.UpdateParticipantAsync(member, ct);
+            var added = new RoomMemberAddedA2ADto { RoomId = room!.Id, Participant = ToInfo(member) };
+            return (added, ConfirmedOthers(room, agent!.AgentUrl).Where(u => !A2AAddressing.SameUrl(u, member.AgentUrl)).ToList());
+        }, ct);
+        if (announce is not var (added, urls)) return false;
+        foreach (var url in urls)
             await _sender.SendMemberAddedAsync(url, added, ct);
         return true;
     }
 
-    public async Task<bool> ReceiveMemberAddedAsync(string localDid, RoomMemberAddedA2ADto dto, CancellationToken ct = default)
-    {
-        var (agent, room) = await LoadByDidAsync(localDid, dto.RoomId, ct);
-        if (room == null || string.IsNullOrWhiteSpace(dto.Participant.AgentUrl)) return false;
-        await MergeParticipantAsync(room, dto.Participant, ct);
-        return true;
-    }
+    public Task<bool> ReceiveMemberAddedAsync(string localDid, RoomMemberAddedA2ADto dto, CancellationToken ct = default) =>
+        OneAtATimeAsync(async () =>
+        {
+            var (_, room) = await LoadByDidAsync(localDid, dto.RoomId, ct);
+            if (room == null || string.IsNullOrWhiteSpace(dto.Participant.AgentUrl)) return false;
+            await MergeParticipantAsync(room, dto.Participant, ct);
+            return true;
+        }, ct);
 
     /// <summary>Only from a confirmed participant of the local copy.</summary>
-    public async Task<bool> ReceiveMessageAsync(string localDid, RoomMessageA2ADto dto, CancellationToken ct = default)
-    {
-        var (_, room) = await LoadByDidAsync(localDid, dto.RoomId, ct);
-        if (room == null || Find(room, dto.SenderAgentUrl)?.IsConfirmed != true) return false;
-        await _rooms.AddMessageAsync(FromA2A(dto), ct);
-        return true;
-    }
+    public Task<bool> ReceiveMessageAsync(string localDid, RoomMessageA2ADto dto, CancellationToken ct = default) =>
+        OneAtATimeAsync(async () =>
+        {
+            var (_, room) = await LoadByDidAsync(localDid, dto.RoomId, ct);
+            if (room == null || Find(room, dto.SenderAgentUrl)?.IsConfirmed != true) return false;
+            await _rooms.AddMessageAsync(FromA2A(dto), ct);
+            return true;
+        }, ct);
 
     /// <summary>Only from the owner: the local agent's removal drops the copy, another's removes that participant.</summary>
     public async Task<bool> ReceiveRemoveAsync(string localDid, RoomRemoveA2ADto dto, CancellationToken ct = default)
@@ -334,16 +350,17 @@ public sealed class RoomService : IRoomService
     }
 
     /// <summary>Only from the owner: merges its participants and messages into the local copy.</summary>
-    public async Task<bool> ReceiveHistoryResponseAsync(string localDid, RoomHistoryResponseA2ADto dto, CancellationToken ct = default)
-    {
-        var (agent, room) = await LoadByDidAsync(localDid, dto.RoomId, ct);
-        if (room == null || !A2AAddressing.SameUrl(dto.FromAgentUrl, room.OwnerAgentUrl)) return false;
-        foreach (var info in dto.Participants.Where(p => !A2AAddressing.SameUrl(p.AgentUrl, agent!.AgentUrl)))
-            await MergeParticipantAsync(room, info, ct);
-        foreach (var m in dto.Messages)
-            await _rooms.AddMessageAsync(FromA2A(m), ct);
-        return true;
-    }
+    public Task<bool> ReceiveHistoryResponseAsync(string localDid, RoomHistoryResponseA2ADto dto, CancellationToken ct = default) =>
+        OneAtATimeAsync(async () =>
+        {
+            var (agent, room) = await LoadByDidAsync(localDid, dto.RoomId, ct);
+            if (room == null || !A2AAddressing.SameUrl(dto.FromAgentUrl, room.OwnerAgentUrl)) return false;
+            foreach (var info in dto.Participants.Where(p => !A2AAddressing.SameUrl(p.AgentUrl, agent!.AgentUrl)))
+                await MergeParticipantAsync(room, info, ct);
+            foreach (var m in dto.Messages)
+                await _rooms.AddMessageAsync(FromA2A(m), ct);
+            return true;
+        }, ct);
 
     /// <summary>Answers a participant with the local agent's own presence.</summary>
     public async Task<bool> ReceivePresenceRequestAsync(string localDid, RoomPresenceRequestA2ADto dto, CancellationToken ct = default)
@@ -386,7 +403,17 @@ public sealed class RoomService : IRoomService
         return (agent, agent == null ? null : await _rooms.GetForAgentAsync(agent.Id, roomId, ct));
     }
 
-    /// <summary>Adds a participant reported by the owner, or brings a known one up to date.</summary>
+    private static async Task<T> OneAtATimeAsync<T>(Func<Task<T>> apply, CancellationToken ct)
+    {
+        await CopyGate.WaitAsync(ct);
+        try { return await apply(); }
+        finally { CopyGate.Release(); }
+    }
+
+    /// <summary>
+    /// Adds a participant reported by the owner, or brings a known one up to date. A confirmation is
+    /// kept: a report sent earlier but arriving later does not make the member unconfirmed again.
+    /// </summary>
     private async Task MergeParticipantAsync(Room room, RoomParticipantInfoDto info, CancellationToken ct)
     {
         var existing = Find(room, info.AgentUrl);
@@ -395,7 +422,7 @@ public sealed class RoomService : IRoomService
             await _rooms.AddParticipantAsync(NewParticipant(room.Id, info, DateTime.UtcNow), ct);
             return;
         }
-        existing.IsConfirmed = info.IsConfirmed;
+        existing.IsConfirmed |= info.IsConfirmed;
         if (!string.IsNullOrWhiteSpace(info.Name)) existing.Name = info.Name;
         if (!string.IsNullOrWhiteSpace(info.Role)) existing.Role = info.Role;
         await _rooms.UpdateParticipantAsync(existing, ct);

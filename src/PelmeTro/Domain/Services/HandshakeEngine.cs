@@ -152,6 +152,7 @@ public class HandshakeEngine
         else await _proxies.UpdateAsync(proxy, ct);
 
         _logger.LogInformation("Invite from {Url} stored on proxy {ProxyId}", senderUrl, proxy.Id);
+        _notifications.ProxyStatusChanged(senderUrl);
         return (Ok(new { status = "received", proxyId = proxy.Id }), null);
     }
 
@@ -255,6 +256,7 @@ public class HandshakeEngine
             await _proxies.UpdateAsync(proxy, ct);
         }
         _logger.LogInformation("Counterparty moved {Old} → {New} ({Count} proxies)", dto.OldAgentUrl, dto.NewAgentUrl, proxies.Count);
+        _notifications.ProxyStatusChanged(dto.NewAgentUrl);
         return Ok(new { status = "ok", updated = proxies.Count });
     }
 
