@@ -41,6 +41,8 @@ public class AgentsController : ControllerBase
     private readonly PelmeTro.Domain.Abstractions.IAgentModeProvider _modeProvider;
     private readonly PelmeTro.API.Services.RelocationService _relocation;
     private readonly PelmeTro.API.Services.CounterpartyNotifier _notifier;
+    private readonly IProxyRepository _proxyRepository;
+    private readonly IProxyMapper _proxyMapper;
 
     public AgentsController(
         IAgentRepository agentRepository,
@@ -62,7 +64,9 @@ public class AgentsController : ControllerBase
         PelmeTro.AgentHosting.AgentHostingOptions hosting,
         PelmeTro.Domain.Abstractions.IAgentModeProvider modeProvider,
         PelmeTro.API.Services.RelocationService relocation,
-        PelmeTro.API.Services.CounterpartyNotifier notifier)
+        PelmeTro.API.Services.CounterpartyNotifier notifier,
+        IProxyRepository proxyRepository,
+        IProxyMapper proxyMapper)
     {
         _agentRepository = agentRepository;
         _agentMapper = agentMapper;
@@ -84,6 +88,8 @@ public class AgentsController : ControllerBase
         _modeProvider = modeProvider;
         _relocation = relocation;
         _notifier = notifier;
+        _proxyRepository = proxyRepository;
+        _proxyMapper = proxyMapper;
     }
 
     /// <summary>
@@ -107,6 +113,23 @@ public class AgentsController : ControllerBase
         dto.UnreadMessagesCount = messages.Count(m => m.Direction == MessageDirection.Incoming);
 
         return Ok(dto);
+    }
+
+    /// <summary>
+    /// The agent's proxies (its counterparties) with status, cached cybercard and relations.
+    /// </summary>
+    [HttpGet("{id:guid}/proxies")]
+    [ProducesResponseType(typeof(IEnumerable<ProxyResponseDto>), StatusCodes.Status200OK)]
+    [ProducesResponseType(StatusCodes.Status404NotFound)]
+    public async Task<ActionResult<IEnumerable<ProxyResponseDto>>> GetProxies(Guid id, CancellationToken cancellationToken)
+    {
+        if (await _agentRepository.GetByIdAsync(id, cancellationToken) is null)
+        {
+            return NotFound();
+        }
+
+        var proxies = await _proxyRepository.GetByAgentIdAsync(id, 0, int.MaxValue, cancellationToken);
+        return Ok(proxies.Select(_proxyMapper.ToResponseDto).ToList());
     }
 
     /// <summary>

@@ -1,49 +1,52 @@
+using System.Threading.Channels;
+
 namespace PelmeTro.API.Services;
 
 /// <summary>Сигнал от хост-агента о том, что появился доступный публичный адрес.</summary>
 public sealed class AgentAvailabilityNotifier : IAgentAvailabilityNotifier
 {
-    private readonly object _gate = new();
-    private readonly List<TaskCompletionSource<string>> _waiters = new();
     /// <summary>
-    /// Signals written while nobody waits are kept, so they are never dropped; each is handed to
-    /// the next waiter, in write order.
+    /// One unbounded queue per waiting service, so signals are never dropped or blocked; every
+    /// written URL stays queued in each of them until that service takes it.
     /// </summary>
-    private readonly Queue<string> _unseen = new();
+    private readonly List<Channel<string>> _channels = new();
+    private Channel<string>? _channel;
 
     /// <summary>
-    /// Every current waiter gets the URL: invite delivery and message delivery both wait here, and
-    /// both have work for an agent that came back.
+    /// Every queue gets the URL: invite delivery and message delivery both wait here, and both have
+    /// work for an agent that came back, even when one of them is busy as it is written.
     /// </summary>
     public void SignalAgentAvailable(string agentUrl)
     {
-        lock (_gate)
-        {
-            if (_waiters.Count == 0)
-                _unseen.Enqueue(agentUrl);
-            foreach (var waiter in _waiters)
-                waiter.TrySetResult(agentUrl);
-            _waiters.Clear();
-        }
+        lock (_channels)
+            foreach (var channel in _channels)
+                channel.Writer.TryWrite(agentUrl);
     }
 
     /// <summary>
-    /// Cancellation ends the wait with an exception and leaves later signals to other waiters.
+    /// The URLs written since the first wait on this instance, in write order; cancellation ends
+    /// the wait with an exception.
     /// </summary>
-    public Task<string> WaitAsync(CancellationToken ct)
+    public async Task<string> WaitAsync(CancellationToken ct)
     {
-        lock (_gate)
-        {
-            if (_unseen.TryDequeue(out var url))
-                return Task.FromResult(url);
-            var waiter = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
-            _waiters.Add(waiter);
-            ct.Register(() =>
-            {
-                lock (_gate) _waiters.Remove(waiter);
-                waiter.TrySetCanceled(ct);
-            });
-            return waiter.Task;
-        }
+        lock (_channels) _channel ??= Open();
+        return await _channel.Reader.ReadAsync(ct);
+    }
+
+    /// <summary>A waiter with a queue of its own, for one waiting service; signals go to every queue.</summary>
+    public IAgentAvailabilityNotifier Subscribe() => new Subscription(this, Open());
+
+    private Channel<string> Open()
+    {
+        var channel = Channel.CreateUnbounded<string>();
+        lock (_channels) _channels.Add(channel);
+        return channel;
+    }
+
+    private sealed class Subscription(AgentAvailabilityNotifier notifier, Channel<string> channel) : IAgentAvailabilityNotifier
+    {
+        public void SignalAgentAvailable(string agentUrl) => notifier.SignalAgentAvailable(agentUrl);
+
+        public async Task<string> WaitAsync(CancellationToken ct) => await channel.Reader.ReadAsync(ct);
     }
 }

@@ -4,6 +4,7 @@ using System.Text.Json;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Extensions.DependencyInjection;
+using PelmeTro.API.Hubs;
 using PelmeTro.API.Services;
 using PelmeTro.Domain.Entities;
 using PelmeTro.Shared.Enums;
@@ -202,6 +203,9 @@ public class HubAndPresenceTests
         await using var second = Connect(host, "/hubs/presence", token);
         await first.StartAsync();
         await second.StartAsync();
+        // The server counts a connection after the client's start returns.
+        var tracker = host.Services.GetRequiredService<PresenceConnectionTracker>();
+        Assert.True(await Wait.UntilAsync(() => Task.FromResult(tracker.Count(host.BaseUrl) == 2)));
         Assert.True(await Wait.UntilAsync(Online));
         Assert.True(await Wait.UntilAsync(() => Task.FromResult(Count() == 1)));
 
@@ -295,7 +299,7 @@ public class HubAndPresenceTests
             return db.SaveChanges();
         });
         var monitor = host.Services.GetRequiredService<AgentStatusMonitor>();
-        var notifier = host.Services.GetRequiredService<IAgentAvailabilityNotifier>();
+        var notifier = host.Services.GetRequiredService<AgentAvailabilityNotifier>().Subscribe();
         async Task<string?> Signalled()
         {
             using var cts = new CancellationTokenSource(300);

@@ -36,6 +36,104 @@ public class MessagingTests
 
     private static MailboxMessage? Message(AgentHost host, Guid id) => host.Db(db => db.Messages.FirstOrDefault(m => m.Id == id));
 
+    /// <summary>A invites B, B takes A's proxy from its list and accepts; returns both agents' ids, B's token and A's proxy for B.</summary>
+    private static async Task<(Guid AId, Guid BId, string BToken, Guid AProxy)> ContactsAsync(AgentHost a, AgentHost b)
+    {
+        var aId = (await a.CreateAgentAsync("Alice")).GetProperty("agentId").GetGuid();
+        var bSetup = await b.CreateAgentAsync("Bob");
+        var bId = bSetup.GetProperty("agentId").GetGuid();
+        var invite = await a.Client().PostAsJsonAsync("/api/handshake/invite", new { fromAgentUrl = a.BaseUrl, toAgentUrl = b.BaseUrl });
+        var aProxy = (await invite.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("proxyId").GetGuid();
+        var bProxy = (await b.Client().GetFromJsonAsync<JsonElement>($"/api/agents/{bId}/proxies"))[0].GetProperty("id").GetGuid();
+        (await b.Client().PostAsJsonAsync("/api/handshake/response", new { proxyId = bProxy, decision = "accept" })).EnsureSuccessStatusCode();
+        return (aId, bId, bSetup.GetProperty("token").GetString()!, aProxy);
+    }
+
+    private static Task<HttpResponseMessage> SendAsync(AgentHost host, Guid agentId, object body) =>
+        host.Client().PostAsJsonAsync($"/api/messages/send?agentId={agentId}", body);
+
+    private static async Task<int> UnreadAsync(AgentHost host, Guid agentId) =>
+        (await host.Client().GetFromJsonAsync<JsonElement>($"/api/agents/{agentId}")).GetProperty("unreadMessagesCount").GetInt32();
+
+    [Fact]
+    public async Task Proxies_list_the_agents_counterparties()
+    {
+        using var a = AgentHost.Start();
+        using var b = AgentHost.Start();
+        var (aId, bId, _, aProxy) = await ContactsAsync(a, b);
+
+        var mine = Assert.Single((await b.Client().GetFromJsonAsync<JsonElement>($"/api/agents/{bId}/proxies")).EnumerateArray());
+        Assert.Equal((a.BaseUrl, "Confirmed", "Alice"), (mine.GetProperty("agentUrl").GetString(), mine.GetProperty("status").GetString(),
+            mine.GetProperty("cybercardCache").GetProperty("principalName").GetString()));
+        Assert.Equal("Active", mine.GetProperty("incomingRelations")[0].GetProperty("status").GetString());
+        Assert.True(await Wait.UntilAsync(async () =>
+        {
+            var theirs = (await a.Client().GetFromJsonAsync<JsonElement>($"/api/agents/{aId}/proxies"))[0];
+            return theirs.GetProperty("id").GetGuid() == aProxy && theirs.GetProperty("status").GetString() == "Confirmed";
+        }));
+        Assert.Equal(HttpStatusCode.NotFound, (await a.Client().GetAsync($"/api/agents/{Guid.NewGuid()}/proxies")).StatusCode);
+    }
+
+    [Fact]
+    public async Task Sent_messages_reach_the_partner_unread_and_a_read_mark_reaches_the_sender()
+    {
+        using var a = AgentHost.Start();
+        using var b = AgentHost.Start();
+        var (aId, bId, bToken, aProxy) = await ContactsAsync(a, b);
+        // A's monitor has already seen B up, so only the send itself wakes delivery before the 30 s timer.
+        await a.Services.GetRequiredService<PelmeTro.API.Services.AgentStatusMonitor>().RefreshStatusesAsync(aId);
+        await Task.Delay(500);
+
+        var first = await (await SendAsync(a, aId, new { proxyId = aProxy, content = "one" })).Content.ReadFromJsonAsync<JsonElement>();
+        Assert.Equal(("Outgoing", b.BaseUrl, "Bob"), (first.GetProperty("direction").GetString(),
+            first.GetProperty("partnerAgentUrl").GetString(), first.GetProperty("partnerAgentName").GetString()));
+        (await SendAsync(a, aId, new { proxyId = aProxy, content = "two" })).EnsureSuccessStatusCode();
+        Assert.True(await Wait.UntilAsync(async () => await UnreadAsync(b, bId) == 2, 10));
+        var feed = (await b.Client(bToken).GetFromJsonAsync<JsonElement>("/api/rooms/unified")).EnumerateArray();
+        Assert.Equal(new[] { "two", "one" }, feed.Select(m => m.GetProperty("content").GetString()));
+
+        var id = first.GetProperty("id").GetGuid();
+        Assert.Equal(HttpStatusCode.NotFound, (await a.Client().PostAsync($"/api/messages/{id}/read?agentId={aId}", null)).StatusCode);
+        var read = await b.Client().PostAsync($"/api/messages/{id}/read?agentId={bId}", null);
+        Assert.True((await read.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("isRead").GetBoolean());
+        Assert.Equal(1, await UnreadAsync(b, bId));
+        Assert.True(await Wait.UntilAsync(() => Task.FromResult(Message(a, id)!.IsRead), 5));
+    }
+
+    [Fact]
+    public async Task A_message_sent_while_the_peer_is_stopped_is_delivered_when_it_starts_again()
+    {
+        var port = AgentHost.FreePort();
+        var data = Directory.CreateTempSubdirectory("pelmetro-peer-").FullName;
+        var settings = new Dictionary<string, string?> { ["AgentHosting:DatabasePath"] = Path.Combine(data, "agent.db") };
+        using var a = AgentHost.Start();
+        var b = AgentHost.Start(port, settings: settings);
+        var (aId, bId, _, aProxy) = await ContactsAsync(a, b);
+        b.Dispose();
+
+        var sent = await (await SendAsync(a, aId, new { proxyId = aProxy, content = "later" })).Content.ReadFromJsonAsync<JsonElement>();
+        var id = sent.GetProperty("id").GetGuid();
+        Assert.True(await Wait.UntilAsync(() => Task.FromResult(Message(a, id)!.WasDelayed), 10));
+        using var again = AgentHost.Start(port, settings: settings);
+        Assert.True(await Wait.UntilAsync(async () => await UnreadAsync(again, bId) == 1, 30));
+        Assert.Equal(DeliveryStatus.Sent, Message(a, id)!.DeliveryStatus);
+    }
+
+    [Fact]
+    public async Task Send_and_read_refuse_a_missing_caller_empty_content_and_anothers_proxy_or_message()
+    {
+        using var a = AgentHost.Start();
+        using var b = AgentHost.Start();
+        var (aId, bId, _, aProxy) = await ContactsAsync(a, b);
+
+        Assert.Equal(HttpStatusCode.Unauthorized, (await a.Client().PostAsJsonAsync("/api/messages/send", new { proxyId = aProxy, content = "x" })).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await SendAsync(a, aId, new { proxyId = aProxy, content = " " })).StatusCode);
+        var other = await (await a.Client().PostAsJsonAsync("/api/agents", new { name = "Bot", agentUrl = "http://127.0.0.1:1/bot", type = "client", publicKey = "TEST_KEY" })).Content.ReadFromJsonAsync<JsonElement>();
+        Assert.Equal(HttpStatusCode.NotFound, (await SendAsync(a, other.GetProperty("id").GetGuid(), new { proxyId = aProxy, content = "x" })).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await b.Client().PostAsync($"/api/messages/{Guid.NewGuid()}/read", null)).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await b.Client().PostAsync($"/api/messages/{Guid.NewGuid()}/read?agentId={bId}", null)).StatusCode);
+    }
+
     [Fact]
     public async Task Received_message_is_stored_as_unread_incoming()
     {

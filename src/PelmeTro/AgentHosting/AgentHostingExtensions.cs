@@ -58,7 +58,8 @@ public static class AgentHostingExtensions
         // Доставка инвайтов на пользовательского агента. Хост-агент уведомляет сервис
         // через AgentAvailabilityNotifier, когда появляется доступный адрес; в тестах
         // хоста сервис не запускается, и AgentAvailabilityNotifier остаётся простаивать.
-        services.AddSingleton<IAgentAvailabilityNotifier, AgentAvailabilityNotifier>();
+        services.AddSingleton<AgentAvailabilityNotifier>();
+        services.AddSingleton<IAgentAvailabilityNotifier>(sp => sp.GetRequiredService<AgentAvailabilityNotifier>());
         services.AddScoped<IPeerPresenceProvider, RepositoryPeerPresenceProvider>();
         var monitoring = configuration.GetValue<int?>("StatusMonitoring:IntervalSeconds") ?? 30;
         // Interval is clamped to at least 5 seconds; a configured 0 or negative value becomes 5,
@@ -70,10 +71,13 @@ public static class AgentHostingExtensions
             // Resolved from the singleton registration so the hosted loop and anyone injecting
             // AgentStatusMonitor share one instance.
             services.AddHostedService(sp => sp.GetRequiredService<AgentStatusMonitor>());
-            services.AddHostedService<DeliveryService>();
+            // Each delivery service waits on a queue of its own, so a signal reaches it while it is busy.
+            services.AddHostedService(sp => ActivatorUtilities.CreateInstance<DeliveryService>(sp,
+                sp.GetRequiredService<AgentAvailabilityNotifier>().Subscribe()));
             // InviteDeliveryService is registered only together with its hosted service; with
             // background services disabled it cannot be resolved.
-            services.AddSingleton<InviteDeliveryService>();
+            services.AddSingleton(sp => ActivatorUtilities.CreateInstance<InviteDeliveryService>(sp,
+                sp.GetRequiredService<AgentAvailabilityNotifier>().Subscribe()));
             services.AddHostedService(sp => sp.GetRequiredService<InviteDeliveryService>());
         }
 
