@@ -6,6 +6,7 @@ using PelmeTro.Domain.Abstractions;
 using PelmeTro.Domain.Entities;
 using PelmeTro.Shared.DTOs;
 using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Localization;
 using PelmeTro.Domain.Models;
@@ -455,10 +456,7 @@ public class AgentsController : ControllerBase
         if (string.IsNullOrWhiteSpace(request.OldPassword) || string.IsNullOrWhiteSpace(request.NewPassword))
             return BadRequest("Old and new passwords are required");
 
-        var hashBytes = SHA256.HashData(Encoding.UTF8.GetBytes(request.OldPassword));
-        var oldHash = Convert.ToBase64String(hashBytes);
-
-        if (!string.Equals(agent.PasswordHash, oldHash, StringComparison.Ordinal))
+        if (!VerifyPassword(request.OldPassword, agent.PasswordHash))
             return Unauthorized("Invalid old password");
 
         if (request.NewPassword.Length < 3)
@@ -511,6 +509,10 @@ public class AgentsController : ControllerBase
         {
             return NotFound();
         }
+
+        // The public key is bound to the stored private key and the DID: it is not replaced.
+        if (!string.IsNullOrWhiteSpace(request.PublicKey) && request.PublicKey != agent.PublicKey)
+            return BadRequest("PublicKey does not match the agent's key pair");
 
         agent.Name = request.Name;
         agent.Type = request.Type;
@@ -651,6 +653,8 @@ public class AgentsController : ControllerBase
         agent.AgentUrl = request.NewAgentUrl;
         var cybercard = agent.Cybercard;
         cybercard.AgentUrl = request.NewAgentUrl;
+        if (IsValidPrivateKey(agent.PrivateKeyEncrypted))
+            _cryptoService.SignCybercard(cybercard, agent.PrivateKeyEncrypted);
         agent.Cybercard = cybercard;
         agent.UpdatedAt = DateTime.UtcNow;
 
@@ -1016,14 +1020,20 @@ public class AgentsController : ControllerBase
         }
     }
 
+    private static readonly PasswordHasher<Agent> PasswordHasher = new();
+
     /// <summary>
-    /// Хеширует пароль через SHA-256 → Base64.
+    /// Хеширует пароль с солью (PBKDF2, формат ASP.NET Core Identity).
     /// </summary>
-    internal static string HashPassword(string password)
-    {
-        var hashBytes = SHA256.HashData(Encoding.UTF8.GetBytes(password));
-        return Convert.ToBase64String(hashBytes);
-    }
+    internal static string HashPassword(string password) => PasswordHasher.HashPassword(null!, password);
+
+    /// <summary>
+    /// Проверяет пароль по хешу; хеши прежнего формата (SHA-256 → Base64) тоже читаются.
+    /// </summary>
+    internal static bool VerifyPassword(string password, string? passwordHash) =>
+        passwordHash is not null
+        && (PasswordHasher.VerifyHashedPassword(null!, passwordHash, password) != PasswordVerificationResult.Failed
+            || string.Equals(passwordHash, Convert.ToBase64String(SHA256.HashData(Encoding.UTF8.GetBytes(password))), StringComparison.Ordinal));
 
     /// <summary>
     /// Экспорт агента в архив.

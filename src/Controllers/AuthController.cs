@@ -58,8 +58,8 @@ public class AuthController : ControllerBase
         var (publicKey, privateKey) = _cryptoService.GenerateKeyPair();
         var did = DidGenerator.FromPublicKey(publicKey);
 
-        // SHA256 серверное хеширование
-        var passwordHash = Convert.ToBase64String(SHA256.HashData(Encoding.UTF8.GetBytes(request.Password)));
+        // Серверное хеширование с солью
+        var passwordHash = AgentsController.HashPassword(request.Password);
 
         var agent = new Agent
         {
@@ -112,10 +112,7 @@ public class AuthController : ControllerBase
             return NotFound($"Agent with DID '{request.Did}' not found");
         }
 
-        // SHA256 верификация
-        var hash = Convert.ToBase64String(SHA256.HashData(Encoding.UTF8.GetBytes(request.Password)));
-
-        if (!string.Equals(agent.PasswordHash, hash, StringComparison.Ordinal))
+        if (!AgentsController.VerifyPassword(request.Password, agent.PasswordHash))
         {
             _logger.LogWarning("AUTH: login FAILED (invalid password) DID={Did} ip={Ip}", agent.Did, clientIp);
             return Unauthorized("Invalid password");
@@ -167,7 +164,7 @@ public class AuthController : ControllerBase
         }
 
         // Устанавливаем новый пароль и ротируем recovery-код
-        var newHash = Convert.ToBase64String(SHA256.HashData(Encoding.UTF8.GetBytes(request.NewPassword)));
+        var newHash = AgentsController.HashPassword(request.NewPassword);
         var newCode = RecoveryCode.Generate();
 
         agent.PasswordHash = newHash;
@@ -281,13 +278,14 @@ public class AuthController : ControllerBase
     }
 
     /// <summary>
-    /// Временный эндпоинт: сервер подписывает challenge приватным ключом агента.
+    /// Временный эндпоинт: сервер подписывает challenge приватным ключом агента — только для самого
+    /// агента (его контекст запроса).
     /// </summary>
     [HttpPost("sign")]
     [ProducesResponseType(typeof(SignResponse), 200)]
     [ProducesResponseType(404)]
     public async Task<ActionResult<SignResponse>> SignChallenge(
-        [FromBody] SignRequest request, CancellationToken cancellationToken)
+        [FromBody] SignRequest request, [FromServices] IAgentContextAccessor agentContext, CancellationToken cancellationToken)
     {
         if (string.IsNullOrWhiteSpace(request.Challenge))
             return BadRequest("Challenge is required");
@@ -298,6 +296,9 @@ public class AuthController : ControllerBase
         var agent = await _agentRepository.GetByUrlAsync(request.AgentUrl, cancellationToken);
         if (agent == null)
             return NotFound($"Agent '{request.AgentUrl}' not found");
+
+        if (agentContext.Current?.AgentId != agent.Id)
+            return Unauthorized("Only the agent itself may have a challenge signed");
 
         if (string.IsNullOrWhiteSpace(agent.PrivateKeyEncrypted) || agent.PrivateKeyEncrypted == "ENCRYPTED")
             return BadRequest("Agent has no usable private key");

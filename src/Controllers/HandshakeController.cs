@@ -51,7 +51,6 @@ public class HandshakeController : ControllerBase
     /// Ответить на входящее приглашение.
     /// </summary>
     [HttpPost("response")]
-    [AllowAnonymous]
     [ProducesResponseType(200)]
     [ProducesResponseType(404)]
     [ProducesResponseType(400)]
@@ -82,7 +81,6 @@ public class HandshakeController : ControllerBase
     /// Публикация контрагента в Holder находящегося на обратной связи.
     /// </summary>
     [HttpPost("publish-to-holder")]
-    [AllowAnonymous]
     [ProducesResponseType(200)]
     [ProducesResponseType(400)]
     [ProducesResponseType(404)]

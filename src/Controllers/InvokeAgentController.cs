@@ -2,6 +2,7 @@ using PelmeTro.Domain.Abstractions;
 using PelmeTro.Shared;
 using PelmeTro.Domain.Models;
 using PelmeTro.Contracts;
+using PelmeTro.API.Filters;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Localization;
 
@@ -13,6 +14,7 @@ namespace PelmeTro.API.Controllers;
 [ApiController]
 [Route("api/agent")]
 [Tags("A2A")]
+[A2AAuthenticate]
 public class InvokeAgentController : ControllerBase
 {
     private readonly IRequestDispatcherFactory _dispatchers;

@@ -20,7 +20,7 @@ public sealed class PresenceConnectionTracker
     {
         var after = _counts.AddOrUpdate(agentUrl, 0, (_, c) => Math.Max(0, c - 1));
         if (after == 0)
-            _counts.TryRemove(agentUrl, out _);
+            _counts.TryRemove(KeyValuePair.Create(agentUrl, 0));
         return after == 0;
     }
 

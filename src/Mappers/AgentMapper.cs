@@ -136,6 +136,8 @@ public class AgentMapper : IAgentMapper
     {
         if (props.TryGetValue(key, out var v) && v is string s)
             return s;
+        if (v is System.Text.Json.JsonElement { ValueKind: System.Text.Json.JsonValueKind.String } e)
+            return e.GetString();
         return null;
     }
 

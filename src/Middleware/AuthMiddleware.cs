@@ -85,6 +85,13 @@ public class AuthMiddleware
             return true;
         }
 
+        // Ответ на приглашение и публикация в визитницу действуют от имени агента: нужен его токен.
+        if (path.Equals("/api/handshake/response", StringComparison.OrdinalIgnoreCase)
+            || path.Equals("/api/handshake/publish-to-holder", StringComparison.OrdinalIgnoreCase))
+        {
+            return false;
+        }
+
         foreach (var prefix in PublicPrefixes)
         {
             if (path.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)) return true;

@@ -35,7 +35,7 @@ public class DeliveryService : BackgroundService
     {
         // Drain anything that is already due, so startup does not wait a full interval.
         try { await ProcessDueAsync(stoppingToken); }
-        catch (OperationCanceledException) { throw; }
+        catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested) { throw; }
         catch (Exception ex) { _logger.LogWarning(ex, "DeliveryService startup check failed"); }
 
         while (!stoppingToken.IsCancellationRequested)
@@ -74,7 +74,7 @@ public class DeliveryService : BackgroundService
                     PublishDeliveryEvents(stillPending);
                 }
             }
-            catch (OperationCanceledException) { throw; }
+            catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested) { throw; }
             catch (Exception ex) { _logger.LogWarning(ex, "DeliveryService iteration failed"); }
         }
     }

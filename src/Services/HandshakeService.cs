@@ -167,7 +167,7 @@ public partial class HandshakeService : IHandshakeService, IHandshakeResponseSen
             var card = await http.GetFromJsonAsync<CybercardDto>(cardUrl, cts.Token);
             return card != null && !string.IsNullOrWhiteSpace(card.AgentUrl) ? card : null;
         }
-        catch (Exception ex) when (ex is not OperationCanceledException)
+        catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
         {
             _logger.LogWarning("Remote cybercard fetch failed for {Url}: {Error}", url, ex.Message);
             return null;

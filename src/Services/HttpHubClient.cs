@@ -48,7 +48,7 @@ public sealed class HttpHubClient : IHubClient
                 AgentMode.HubPlacement, ddo);
             var response = await _httpClientFactory.CreateClient()
                 .PostAsJsonAsync($"{baseUrl.TrimEnd('/')}/api/hub/register", request, cancellationToken);
-            if (response.IsSuccessStatusCode)
+            if (response.IsSuccessStatusCode || response.StatusCode == System.Net.HttpStatusCode.Conflict)
             {
                 _logger.LogInformation("Агент {Did} размещён в хабе {Hub}", did, baseUrl);
                 return true;
@@ -76,7 +76,7 @@ public sealed class HttpHubClient : IHubClient
             var response = await _httpClientFactory.CreateClient()
                 .DeleteAsync($"{baseUrl.TrimEnd('/')}/api/hub/agent/{Uri.EscapeDataString(did)}",
                     cancellationToken);
-            if (response.IsSuccessStatusCode)
+            if (response.IsSuccessStatusCode || response.StatusCode == System.Net.HttpStatusCode.NotFound)
             {
                 _logger.LogInformation("Агент {Did} снят с размещения в хабе", did);
                 return true;

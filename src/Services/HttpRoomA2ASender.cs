@@ -59,7 +59,7 @@ public class HttpRoomA2ASender : IRoomA2ASender
 
     /// <summary>
     /// Logs failures and swallows them so a room event to one unreachable member does not abort the
-    /// caller; cancellation still propagates through the exception filter.
+    /// caller; the caller's cancellation still propagates through the exception filter, a timeout does not.
     /// </summary>
     private async Task PostAsync(string url, object dto, CancellationToken ct)
     {
@@ -70,7 +70,7 @@ public class HttpRoomA2ASender : IRoomA2ASender
             if (!response.IsSuccessStatusCode)
                 _logger.LogWarning("Room A2A call failed: {StatusCode} for {Url}", response.StatusCode, url);
         }
-        catch (Exception ex) when (ex is not OperationCanceledException)
+        catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
         {
             _logger.LogWarning(ex, "Room A2A call error for {Url}", url);
         }
@@ -88,7 +88,7 @@ public class HttpRoomA2ASender : IRoomA2ASender
             var response = await httpClient.PostAsJsonAsync(url, dto, ct);
             return response.IsSuccessStatusCode;
         }
-        catch (Exception ex) when (ex is not OperationCanceledException)
+        catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
         {
             _logger.LogWarning(ex, "Room A2A call error for {Url}", url);
             return false;

@@ -102,6 +102,11 @@ public sealed class RelocationService
             _logger.LogWarning("Relocate from hub: не задан адрес хаба (HUB_BASE_URL или целевой)");
             return false;
         }
+        if (string.IsNullOrWhiteSpace(_localBaseUrl))
+        {
+            _logger.LogWarning("Relocate from hub: не задан BaseUrl этого носителя");
+            return false;
+        }
 
         var http = _httpFactory.CreateClient();
         byte[] archive;

@@ -31,12 +31,15 @@ public class TypeRegistryService
 
         var dict = registry == "community" ? _communityRoots : _localRoots;
         var rootName = parentType.Hierarchy.Split('.')[0];
-        if (!dict.TryGetValue(rootName, out var root))
+        lock (dict)
         {
-            root = new TypeNode { Name = rootName, FullType = parentType.Registry + ":" + rootName };
-            dict[rootName] = root;
+            if (!dict.TryGetValue(rootName, out var root))
+            {
+                root = new TypeNode { Name = rootName, FullType = parentType.Registry + ":" + rootName };
+                dict[rootName] = root;
+            }
+            AddToTree(root, parentType.Hierarchy, childLevel);
         }
-        AddToTree(root, parentType.Hierarchy, childLevel);
 
         return newType;
     }
@@ -87,12 +90,15 @@ public class TypeRegistryService
         return new TypeTreeNode { Name = "core", FullType = "core", Children = roots };
     }
 
-    private static TypeTreeNode BuildUserTree(ConcurrentDictionary<string, TypeNode> dict, string prefix) => new()
+    private static TypeTreeNode BuildUserTree(ConcurrentDictionary<string, TypeNode> dict, string prefix)
     {
-        Name = prefix,
-        FullType = prefix,
-        Children = dict.Values.Select(ToTreeNode).ToList()
-    };
+        lock (dict) return new()
+        {
+            Name = prefix,
+            FullType = prefix,
+            Children = dict.Values.Select(ToTreeNode).ToList()
+        };
+    }
 
     private static TypeTreeNode ToTreeNode(TypeNode node) => new()
     {

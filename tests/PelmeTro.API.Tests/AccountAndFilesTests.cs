@@ -45,6 +45,13 @@ public class AccountAndFilesTests
         var payload = Encoding.UTF8.GetString(Base64Url.DecodeFromChars(parts[1])).Replace("\"Ann\"", "\"Eve\"");
         var tampered = $"{parts[0]}.{Base64Url.EncodeToString(Encoding.UTF8.GetBytes(payload))}.{parts[2]}";
         Assert.Equal(HttpStatusCode.Unauthorized, (await host.Client(tampered).GetAsync("/api/agents/me")).StatusCode);
+
+        // Answering an invite and publishing to a holder act for the agent: only with its token.
+        var answer = new { proxyId = Guid.NewGuid(), decision = "accept" };
+        Assert.Equal(HttpStatusCode.Unauthorized, (await host.Client().PostAsJsonAsync("/api/handshake/response", answer)).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await host.Client(token).PostAsJsonAsync("/api/handshake/response", answer)).StatusCode);
+        var publish = new { fromAgentUrl = host.BaseUrl, holderUrl = $"http://127.0.0.1:{AgentHost.FreePort()}" };
+        Assert.Equal(HttpStatusCode.Unauthorized, (await host.Client().PostAsJsonAsync("/api/handshake/publish-to-holder", publish)).StatusCode);
     }
 
     [Fact]
@@ -71,20 +78,23 @@ public class AccountAndFilesTests
         var served = JsonSerializer.Deserialize<Cybercard>(await client.GetStringAsync($"/api/agents/{id}/cybercard"), ContractJson.Options)!;
         Assert.True(Crypto.Verify(CryptoService.CybercardHash(served), served.Signature!, publicKey));
 
+        Assert.Equal("Анна & co", new PelmeTro.API.Mappers.AgentMapper().ToHumanLayerDto(served.Properties).ShortName);
+
         served.PrincipalName = "Eve";
         Assert.False(Crypto.Verify(CryptoService.CybercardHash(served), served.Signature!, publicKey));
     }
 
     [Fact]
-    public async Task Challenge_signed_by_the_server_is_verified_into_a_working_token()
+    public async Task Challenge_signed_by_the_server_for_the_agent_itself_is_verified_into_a_working_token()
     {
         using var host = AgentHost.Start(environment: "Production");
-        await host.CreateAgentAsync("Ann");
+        var created = await host.CreateAgentAsync("Ann");
         var client = host.Client();
 
         var challenge = (await (await client.PostAsJsonAsync("/api/auth/challenge", new { agentUrl = host.BaseUrl }))
             .Content.ReadFromJsonAsync<JsonElement>()).GetProperty("challenge").GetString()!;
-        var signature = (await (await client.PostAsJsonAsync("/api/auth/sign", new { agentUrl = host.BaseUrl, challenge }))
+        Assert.Equal(HttpStatusCode.Unauthorized, (await client.PostAsJsonAsync("/api/auth/sign", new { agentUrl = host.BaseUrl, challenge })).StatusCode);
+        var signature = (await (await host.Client(created.GetProperty("token").GetString()).PostAsJsonAsync("/api/auth/sign", new { agentUrl = host.BaseUrl, challenge }))
             .Content.ReadFromJsonAsync<JsonElement>()).GetProperty("signature").GetString()!;
 
         var wrong = await client.PostAsJsonAsync("/api/auth/verify", new { challenge, signature = Convert.ToBase64String(new byte[64]) });

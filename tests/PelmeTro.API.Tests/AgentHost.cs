@@ -19,6 +19,7 @@ public sealed class AgentHost : WebApplicationFactory<Program>
 {
     private readonly string _environment;
     private readonly Dictionary<string, string?> _settings;
+    private TimeSpan? _httpTimeout;
 
     private AgentHost(int port, string environment, IDictionary<string, string?>? settings)
     {
@@ -50,11 +51,22 @@ public sealed class AgentHost : WebApplicationFactory<Program>
         return port;
     }
 
-    /// <summary>Starts an instance; <paramref name="port"/> lets a test bring up a peer at an address it already used.</summary>
-    public static AgentHost Start(int? port = null, string environment = "Development",
-        IDictionary<string, string?>? settings = null)
+    /// <summary>A loopback port that takes connections and never answers; its URL is the second item.</summary>
+    public static (TcpListener Listener, string Url) Silent()
     {
-        var host = new AgentHost(port ?? FreePort(), environment, settings);
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        return (listener, $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}");
+    }
+
+    /// <summary>
+    /// Starts an instance; <paramref name="port"/> lets a test bring up a peer at an address it already used,
+    /// <paramref name="httpTimeout"/> brings the outgoing HTTP timeout (100 s) forward.
+    /// </summary>
+    public static AgentHost Start(int? port = null, string environment = "Development",
+        IDictionary<string, string?>? settings = null, TimeSpan? httpTimeout = null)
+    {
+        var host = new AgentHost(port ?? FreePort(), environment, settings) { _httpTimeout = httpTimeout };
         host.UseKestrel(o => o.Listen(IPAddress.Loopback, host.Port));
         host.StartServer();
         return host;
@@ -63,6 +75,8 @@ public sealed class AgentHost : WebApplicationFactory<Program>
     protected override void ConfigureWebHost(IWebHostBuilder builder)
     {
         builder.UseEnvironment(_environment);
+        if (_httpTimeout is { } timeout)
+            builder.ConfigureServices(s => s.ConfigureHttpClientDefaults(b => b.ConfigureHttpClient(c => c.Timeout = timeout)));
         foreach (var (key, value) in _settings)
             builder.UseSetting(key, value);
     }

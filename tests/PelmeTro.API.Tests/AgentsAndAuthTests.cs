@@ -91,6 +91,9 @@ public class AgentsAndAuthTests
         Assert.Equal(HttpStatusCode.OK, (await http.GetAsync("/api/agents/presence")).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync($"/api/agents/{Guid.NewGuid()}")).StatusCode);
 
+        var foreignKey = new PelmeTro.Infrastructure.CryptoService().GenerateKeyPair().PublicKey;
+        Assert.Equal(HttpStatusCode.BadRequest, (await http.PutAsJsonAsync($"/api/agents/{id}", new { name = "Eve", type = "person", publicKey = foreignKey })).StatusCode);
+        Assert.NotEqual(foreignKey, host.Db(db => db.Agents.Single().PublicKey));
         var update = new { name = "Alice B", type = "person", websiteUrl = "https://alice.example", shortName = "Al", competencies = new[] { "law" } };
         var updated = await Json(await http.PutAsJsonAsync($"/api/agents/{id}", update));
         Assert.Equal("Alice B", updated.GetProperty("name").GetString());
@@ -113,6 +116,10 @@ public class AgentsAndAuthTests
         var id = setup.GetProperty("agentId").GetString();
         var did = setup.GetProperty("did").GetString();
         var http = host.Client();
+        var legacy = Convert.ToBase64String(System.Security.Cryptography.SHA256.HashData("secret"u8));
+        Assert.NotEqual(legacy, host.Db(db => db.Agents.Single().PasswordHash));
+        host.Db(db => { db.Agents.Single().PasswordHash = legacy; return db.SaveChanges(); });
+        Assert.Equal(HttpStatusCode.OK, (await http.PostAsJsonAsync("/api/auth/login", new { did, password = "secret" })).StatusCode);
 
         Assert.Equal(HttpStatusCode.Unauthorized, (await http.PostAsJsonAsync($"/api/agents/{id}/change-password", new { oldPassword = "wrong", newPassword = "next" })).StatusCode);
         Assert.Equal(HttpStatusCode.OK, (await http.PostAsJsonAsync($"/api/agents/{id}/change-password", new { oldPassword = "secret", newPassword = "next" })).StatusCode);
@@ -160,6 +167,15 @@ public class AgentsAndAuthTests
         Assert.Equal(HttpStatusCode.BadRequest, (await http.PostAsJsonAsync("/api/types/local", new { parentType = "Principal", childLevel = "a.b" })).StatusCode);
         Assert.Equal(HttpStatusCode.BadRequest, (await http.PostAsJsonAsync("/api/types/core", new { parentType = "Principal", childLevel = "X" })).StatusCode);
         Assert.Equal(HttpStatusCode.BadRequest, (await http.PostAsJsonAsync("/api/types/community", new { parentType = "nope:Principal", childLevel = "X" })).StatusCode);
+
+        // Subtypes added at once are all kept, while the tree is read.
+        var registry = new PelmeTro.API.Services.TypeRegistryService();
+        Parallel.For(0, 4000, i =>
+        {
+            registry.AddSubtype("local", "Principal.Agent", "T" + i);
+            if (i % 10 == 0) registry.GetRegistryTree("local");
+        });
+        Assert.Equal(4000, registry.GetRegistryTree("local").Children.Single().Children.Single().Children.Count);
     }
 
     [Fact]

@@ -3,6 +3,7 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using PelmeTro.Communication.Core;
 using PelmeTro.Domain.Entities;
+using PelmeTro.Infrastructure;
 using PelmeTro.Shared.Enums;
 
 namespace PelmeTro.API.Tests;
@@ -47,6 +48,9 @@ public class HandshakeTests
             Assert.Equal("Bob", remote.GetProperty("principalName").GetString());
             var unknown = await http.GetAsync($"/api/handshake/cybercard?url=http://127.0.0.1:{AgentHost.FreePort()}");
             Assert.Equal(HttpStatusCode.NotFound, unknown.StatusCode);
+            var (silent, silentUrl) = AgentHost.Silent();
+            using (silent.Server)
+                Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync($"/api/handshake/cybercard?url={silentUrl}")).StatusCode);
         }
     }
 
@@ -216,6 +220,8 @@ public class HandshakeTests
             var proxy = ProxyFor(b, newUrl)!;
             Assert.Equal(newUrl, proxy.CybercardCache.AgentUrl);
             Assert.Null(ProxyFor(b, a.BaseUrl));
+            var moved = a.Db(db => db.Agents.Single());
+            Assert.True(new CryptoService().Verify(CryptoService.CybercardHash(moved.Cybercard), moved.Cybercard.Signature!, moved.PublicKey));
             Assert.True(await Wait.UntilAsync(() => Task.FromResult(events.Contains(newUrl)), 5));
         }
     }
@@ -250,5 +256,7 @@ public class HandshakeTests
         var dto = new { oldAgentUrl = "http://127.0.0.1:1", newAgentUrl = "http://127.0.0.1:2" };
         Assert.Equal(HttpStatusCode.NotFound, (await b.Client().PostAsJsonAsync("/api/agent/handshake/uri-changed", dto)).StatusCode);
         Assert.Equal(HttpStatusCode.Unauthorized, (await b.Client("not.a.jwt").PostAsJsonAsync("/api/agent/handshake/uri-changed", dto)).StatusCode);
+        var invoke = new { type = A2A + "handshake/1.0/uri-changed", fromUrl = dto.oldAgentUrl, payloadRaw = JsonSerializer.Serialize(dto) };
+        Assert.Equal(HttpStatusCode.Unauthorized, (await b.Client("not.a.jwt").PostAsJsonAsync("/api/agent/invoke", invoke)).StatusCode);
     }
 }

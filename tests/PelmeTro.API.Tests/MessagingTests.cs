@@ -220,6 +220,23 @@ public class MessagingTests
     }
 
     [Fact]
+    public async Task A_partner_that_never_answers_times_out_into_a_retry_and_delivery_goes_on()
+    {
+        var (silent, silentUrl) = AgentHost.Silent();
+        using var a = AgentHost.Start(httpTimeout: TimeSpan.FromSeconds(1));
+        var aId = (await a.CreateAgentAsync("Alice")).GetProperty("agentId").GetGuid();
+        using (silent.Server)
+        {
+            var message = Outgoing(aId, silentUrl, "hello?");
+            Insert(a, message);
+            a.Services.GetRequiredService<PelmeTro.API.Services.IAgentAvailabilityNotifier>().SignalAgentAvailable(silentUrl);
+            Assert.True(await Wait.UntilAsync(() => Task.FromResult(Message(a, message.Id)!.RetryCount == 1)));
+            Assert.Equal(DeliveryStatus.Pending, Message(a, message.Id)!.DeliveryStatus);
+            Assert.Equal(HttpStatusCode.OK, (await a.Client().GetAsync("/health")).StatusCode);
+        }
+    }
+
+    [Fact]
     public async Task DeliveryWorker_schedules_a_retry_then_fails_when_the_policy_runs_out()
     {
         var (a, aId) = await AgentAsync("Alice");

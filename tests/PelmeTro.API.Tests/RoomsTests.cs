@@ -18,9 +18,9 @@ public class RoomsTests
         public void Dispose() { Api.Dispose(); Host.Dispose(); }
     }
 
-    private static async Task<Peer> StartAsync(string name, int? port = null)
+    private static async Task<Peer> StartAsync(string name, int? port = null, TimeSpan? httpTimeout = null)
     {
-        var host = AgentHost.Start(port);
+        var host = AgentHost.Start(port, httpTimeout: httpTimeout);
         var setup = await host.CreateAgentAsync(name);
         return new Peer { Host = host, Api = host.Client(setup.GetProperty("token").GetString()) };
     }
@@ -127,6 +127,25 @@ public class RoomsTests
         Assert.True(await Wait.UntilAsync(async () => await RoomAsync(c, id) != null));
         Assert.True(await Wait.UntilAsync(() => Task.FromResult(
             a.Host.Db(db => db.Set<RoomParticipant>().AsNoTracking().Single(p => p.AgentUrl == downUrl)).InviteNextRetryAt == null)));
+    }
+
+    [Fact]
+    public async Task Invite_to_a_member_that_never_answers_times_out_into_a_retry_and_the_walker_goes_on()
+    {
+        var (silent, silentUrl) = AgentHost.Silent();
+        using var a = await StartAsync("Alice", httpTimeout: TimeSpan.FromSeconds(1));
+        using (silent.Server)
+        {
+            var id = await CreateRoomAsync(a);
+            Assert.Equal(HttpStatusCode.OK, (await PostAsync(a, $"/api/rooms/{id}/invite", new { agentUrl = silentUrl, name = "Carol" })).StatusCode);
+            RoomParticipant Carol() => a.Host.Db(db => db.Set<RoomParticipant>().AsNoTracking().Single(p => p.AgentUrl == silentUrl));
+            Assert.Equal(1, Carol().InviteRetryCount);
+
+            a.Host.Db(db => db.Set<RoomParticipant>().Where(p => p.AgentUrl == silentUrl)
+                .ExecuteUpdate(s => s.SetProperty(p => p.InviteNextRetryAt, DateTime.UtcNow.AddSeconds(-1))));
+            Assert.True(await Wait.UntilAsync(() => Task.FromResult(Carol().InviteRetryCount == 2)));
+            Assert.Equal(HttpStatusCode.OK, (await a.Host.Client().GetAsync("/health")).StatusCode);
+        }
     }
 
     [Fact]
