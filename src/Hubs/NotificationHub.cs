@@ -89,6 +89,6 @@ public sealed class NotificationHub : AuthenticatedHub
             }
         }
 
-        return ServerStringsLocalizer.CreateLocalizer((string?)null)["Notify.DefaultTitle"];
+        return ServerStringsLocalizer.CreateLocalizer(null)["Notify.DefaultTitle"];
     }
 }

@@ -1,6 +1,5 @@
 using PelmeTro.Domain.Entities;
 using PelmeTro.Shared.DTOs;
-using PelmeTro.Shared.Enums;
 
 
 namespace PelmeTro.API.Mappers;
@@ -25,7 +24,7 @@ public class ProxyMapper : IProxyMapper
         {
             Id = proxy.Id,
             AgentUrl = proxy.AgentUrl,
-            Status = Enum.Parse<ProxyStatus>(proxy.Status.ToString()),
+            Status = proxy.Status,
             CreatedAt = proxy.CreatedAt,
             ConfirmedAt = proxy.ConfirmedAt,
             CybercardCache = proxy.CybercardCache != null
@@ -41,7 +40,7 @@ public class ProxyMapper : IProxyMapper
     {
         Id = r.Id,
         Type = r.Type,
-        Status = Enum.Parse<RelationStatus>(r.Status.ToString()),
+        Status = r.Status,
         StartDate = r.StartDate,
         EndDate = r.EndDate,
         IsPublic = r.IsPublic,
