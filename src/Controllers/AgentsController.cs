@@ -278,7 +278,7 @@ public class AgentsController : ControllerBase
             _logger.LogInformation("Generated new ECDSA P-256 key pair for agent");
         }
 
-        var did = DidGenerator.FromPublicKey(publicKey!);
+        var did = DidGenerator.FromPublicKey(publicKey);
 
         if (await _agentRepository.ExistsByDidAsync(did, cancellationToken))
         {
@@ -293,7 +293,7 @@ public class AgentsController : ControllerBase
             AgentUrl = request.AgentUrl,
             Did = did,
             Type = request.Type,
-            PublicKey = publicKey!,
+            PublicKey = publicKey,
             PrivateKeyEncrypted = privateKeyEncrypted!,
             CreatedAt = DateTime.UtcNow,
             UpdatedAt = DateTime.UtcNow
@@ -306,7 +306,7 @@ public class AgentsController : ControllerBase
             Did = did,
             PrincipalName = agent.Name,
             PrincipalType = agent.Type,
-            PublicKey = publicKey!,
+            PublicKey = publicKey,
             IssuedAt = DateTime.UtcNow,
             Version = "1.0"
         };

@@ -51,7 +51,7 @@ public sealed class RelocationService
     /// <summary>Этот агент переезжает В хаб: его архив уходит на хаб, на носителе его больше нет.</summary>
     public async Task<bool> RelocateToHubAsync(Guid agentId, string? hubUrl = null, CancellationToken ct = default)
     {
-        string? hub = string.IsNullOrWhiteSpace(hubUrl) ? _hubBaseUrl : hubUrl!.TrimEnd('/');
+        string? hub = string.IsNullOrWhiteSpace(hubUrl) ? _hubBaseUrl : hubUrl.TrimEnd('/');
         if (string.IsNullOrWhiteSpace(hub))
         {
             _logger.LogWarning("Relocate to hub: не задан адрес хаба (HUB_BASE_URL или целевой)");
@@ -96,7 +96,7 @@ public sealed class RelocationService
     /// </summary>
     public async Task<bool> RelocateFromHubAsync(string did, string? hubUrl = null, CancellationToken ct = default)
     {
-        string? hub = string.IsNullOrWhiteSpace(hubUrl) ? _hubBaseUrl : hubUrl!.TrimEnd('/');
+        string? hub = string.IsNullOrWhiteSpace(hubUrl) ? _hubBaseUrl : hubUrl.TrimEnd('/');
         if (string.IsNullOrWhiteSpace(hub))
         {
             _logger.LogWarning("Relocate from hub: не задан адрес хаба (HUB_BASE_URL или целевой)");
@@ -140,9 +140,9 @@ public sealed class RelocationService
         var relocatedAgent = await _agents.GetByDidAsync(did, ct);
         if (relocatedAgent is not null && !string.IsNullOrWhiteSpace(_localBaseUrl))
         {
-            relocatedAgent.AgentUrl = _localBaseUrl!;
+            relocatedAgent.AgentUrl = _localBaseUrl;
             var card = relocatedAgent.Cybercard;
-            card.AgentUrl = _localBaseUrl!;
+            card.AgentUrl = _localBaseUrl;
             relocatedAgent.Cybercard = card;
             await _agents.UpdateAsync(relocatedAgent, ct);
         }
@@ -153,7 +153,7 @@ public sealed class RelocationService
         if (relocatedAgent is not null && !string.IsNullOrWhiteSpace(_localBaseUrl))
         {
             var oldUrl = HubUrls.BuildInvokeUrl(hub, did);
-            await _notifier.NotifyAddressChangedAsync(relocatedAgent.Id, oldUrl, _localBaseUrl!, ct);
+            await _notifier.NotifyAddressChangedAsync(relocatedAgent.Id, oldUrl, _localBaseUrl, ct);
         }
 
         try { await http.DeleteAsync(hub + "/api/hub/agent/" + Uri.EscapeDataString(did), ct); }
@@ -187,9 +187,9 @@ public sealed class RelocationService
         if (agent is null) return null;
 
         // Адрес в JWT — адрес прежнего носителя: переписываем на свой.
-        agent.AgentUrl = _localBaseUrl!;
+        agent.AgentUrl = _localBaseUrl;
         var card = agent.Cybercard;
-        card.AgentUrl = _localBaseUrl!;
+        card.AgentUrl = _localBaseUrl;
         agent.Cybercard = card;
         await _agents.UpdateAsync(agent, ct);
 
