@@ -206,8 +206,7 @@ public class AgentsController : ControllerBase
         if (pageSize < 1) pageSize = 20;
         if (pageSize > 100) pageSize = 100;
 
-        var resolvedContext = _agentContext.Current;
-        var agentId = resolvedContext?.AgentId ?? Guid.Empty;
+        var agentId = _agentContext.Current?.AgentId ?? Guid.Empty;
 
         if (_hosting.Hosted)
         {
@@ -949,8 +948,7 @@ public class AgentsController : ControllerBase
     [ProducesResponseType(StatusCodes.Status404NotFound)]
     public async Task<ActionResult<AgentResponseDto>> GetMe(CancellationToken cancellationToken)
     {
-        var resolvedContext = _agentContext.Current;
-        var agentId = resolvedContext?.AgentId ?? Guid.Empty;
+        var agentId = _agentContext.Current?.AgentId ?? Guid.Empty;
 
         if (agentId == Guid.Empty)
         {

@@ -53,9 +53,8 @@ public class InvokeAgentController : ControllerBase
             return NotFound(new { error = _localizer["Agents.LocalNotFound"] });
         }
 
-        var typeValue = body.Type.Trim();
         var request = new IncomingRequest(
-            Type: typeValue,
+            Type: body.Type.Trim(),
             FromUrl: body.FromUrl ?? string.Empty,
             PayloadRaw: string.IsNullOrWhiteSpace(body.PayloadRaw) ? "{}" : body.PayloadRaw);
 

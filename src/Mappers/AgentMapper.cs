@@ -43,7 +43,7 @@ public class AgentMapper : IAgentMapper
             throw new ArgumentNullException(nameof(cybercard));
         }
 
-        var dto = new CybercardDto
+        return new CybercardDto
         {
             AgentUrl = cybercard.AgentUrl,
             Did = cybercard.Did,
@@ -57,8 +57,6 @@ public class AgentMapper : IAgentMapper
             Properties = new Dictionary<string, object>(cybercard.Properties),
             Signature = cybercard.Signature
         };
-
-        return dto;
     }
 
     public EndpointDto ToEndpointDto(Endpoint endpoint)
