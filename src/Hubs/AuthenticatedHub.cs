@@ -94,11 +94,11 @@ public abstract class AuthenticatedHub : Hub
 
     protected async Task<Agent?> LoadAgentAsync()
     {
-        var ai = CurrentAgent;
-        if (ai == null || ai.AgentId == Guid.Empty) return null;
+        var ctx = CurrentAgent;
+        if (ctx == null || ctx.AgentId == Guid.Empty) return null;
         using var scope = _scopeFactory.CreateScope();
         var agentRepository = scope.ServiceProvider.GetRequiredService<IAgentRepository>();
-        return await agentRepository.GetByIdAsync(ai.AgentId);
+        return await agentRepository.GetByIdAsync(ctx.AgentId);
     }
 
     private void StoreAgent(Agent agent)

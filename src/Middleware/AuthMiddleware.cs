@@ -117,8 +117,8 @@ public class AuthMiddleware
                 return null;
             }
 
-            var required = services.GetRequiredService<IAgentRepository>();
-            var agent = await required.GetByUrlAsync(claims.AgentUrl);
+            var agentRepository = services.GetRequiredService<IAgentRepository>();
+            var agent = await agentRepository.GetByUrlAsync(claims.AgentUrl);
             if (agent == null)
             {
                 log?.LogWarning("JWT: agent not found {Url}", claims.AgentUrl);

@@ -67,11 +67,11 @@ public class DeliveryService : BackgroundService
                     continue;
                 }
 
-                var stillPending = await ProcessDueAsync(stoppingToken);
-                if (stillPending.Count > 0)
+                var processed = await ProcessDueAsync(stoppingToken);
+                if (processed.Count > 0)
                 {
-                    _logger.LogInformation("DeliveryService processed {Count} pending messages", stillPending.Count);
-                    PublishDeliveryEvents(stillPending);
+                    _logger.LogInformation("DeliveryService processed {Count} pending messages", processed.Count);
+                    PublishDeliveryEvents(processed);
                 }
             }
             catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested) { throw; }

@@ -61,10 +61,10 @@ public static class AgentHostingExtensions
         services.AddSingleton<AgentAvailabilityNotifier>();
         services.AddSingleton<IAgentAvailabilityNotifier>(sp => sp.GetRequiredService<AgentAvailabilityNotifier>());
         services.AddScoped<IPeerPresenceProvider, RepositoryPeerPresenceProvider>();
-        var monitoring = configuration.GetValue<int?>("StatusMonitoring:IntervalSeconds") ?? 30;
+        var intervalSeconds = configuration.GetValue<int?>("StatusMonitoring:IntervalSeconds") ?? 30;
         // Interval is clamped to at least 5 seconds; a configured 0 or negative value becomes 5,
         // and an absent one becomes 30.
-        services.AddSingleton(new StatusMonitoringOptions { IntervalSeconds = Math.Max(5, monitoring) });
+        services.AddSingleton(new StatusMonitoringOptions { IntervalSeconds = Math.Max(5, intervalSeconds) });
         services.AddSingleton<AgentStatusMonitor>();
         if (!options.DisableBackgroundServices)
         {
