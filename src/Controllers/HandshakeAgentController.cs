@@ -142,7 +142,7 @@ public class HandshakeAgentController : ControllerBase
             AgentRequestStatus.NotFound      => NotFound(result.Error),
             AgentRequestStatus.Conflict      => Conflict(result.Error),
             AgentRequestStatus.InvalidRequest => BadRequest(result.Error),
-            _                                => StatusCode(500)
+            _                                => StatusCode(StatusCodes.Status500InternalServerError)
         };
     }
 }

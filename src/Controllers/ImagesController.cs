@@ -87,7 +87,7 @@ public class ImagesController : ControllerBase
 
         var metadata = await _imageService.GetMetadataAsync(id, ct);
         if (metadata == null) return NotFound();
-        if (metadata.OwnerAgentId != agent.Id) return StatusCode(403);
+        if (metadata.OwnerAgentId != agent.Id) return StatusCode(StatusCodes.Status403Forbidden);
 
         return Ok(ToDto(metadata));
     }
@@ -107,7 +107,7 @@ public class ImagesController : ControllerBase
 
         var metadata = await _imageService.GetMetadataAsync(id, ct);
         if (metadata == null) return NotFound();
-        if (metadata.OwnerAgentId != agent.Id) return StatusCode(403);
+        if (metadata.OwnerAgentId != agent.Id) return StatusCode(StatusCodes.Status403Forbidden);
 
         await _imageService.DeleteAsync(id, ct);
         return NoContent();

@@ -103,7 +103,7 @@ public class MessagesAgentController : ControllerBase
         {
             AgentRequestStatus.NotFound      => NotFound(result.Error),
             AgentRequestStatus.InvalidRequest => BadRequest(result.Error),
-            _                                => StatusCode(500)
+            _                                => StatusCode(StatusCodes.Status500InternalServerError)
         };
     }
 }

@@ -47,7 +47,7 @@ public class AuthMiddleware
 
         if (accessor.Current?.IsAuthenticated != true)
         {
-            context.Response.StatusCode = 401;
+            context.Response.StatusCode = StatusCodes.Status401Unauthorized;
             context.Response.ContentType = "application/json";
             await context.Response.WriteAsync("{\"error\":\"Authorization header required\"}");
             return;
