@@ -36,10 +36,10 @@ public class AgentsController : ControllerBase
     private readonly IAgentOrchestrator _orchestrator;
     private readonly PelmeTro.API.Services.IHubClient _hubClient;
     private readonly PelmeTro.API.Abstractions.IPeerPresenceProvider _peerPresence;
-    private readonly PelmeTro.Domain.Abstractions.IAgentContextAccessor _agentContext;
-    private readonly IStringLocalizer<PelmeTro.Shared.ServerStrings> _localizer;
+    private readonly IAgentContextAccessor _agentContext;
+    private readonly IStringLocalizer<ServerStrings> _localizer;
     private readonly PelmeTro.AgentHosting.AgentHostingOptions _hosting;
-    private readonly PelmeTro.Domain.Abstractions.IAgentModeProvider _modeProvider;
+    private readonly IAgentModeProvider _modeProvider;
     private readonly PelmeTro.API.Services.RelocationService _relocation;
     private readonly PelmeTro.API.Services.CounterpartyNotifier _notifier;
     private readonly IProxyRepository _proxyRepository;
@@ -60,10 +60,10 @@ public class AgentsController : ControllerBase
         IAgentOrchestrator orchestrator,
         PelmeTro.API.Services.IHubClient hubClient,
         PelmeTro.API.Abstractions.IPeerPresenceProvider peerPresence,
-        PelmeTro.Domain.Abstractions.IAgentContextAccessor agentContext,
-        IStringLocalizer<PelmeTro.Shared.ServerStrings> localizer,
+        IAgentContextAccessor agentContext,
+        IStringLocalizer<ServerStrings> localizer,
         PelmeTro.AgentHosting.AgentHostingOptions hosting,
-        PelmeTro.Domain.Abstractions.IAgentModeProvider modeProvider,
+        IAgentModeProvider modeProvider,
         PelmeTro.API.Services.RelocationService relocation,
         PelmeTro.API.Services.CounterpartyNotifier notifier,
         IProxyRepository proxyRepository,
@@ -220,7 +220,7 @@ public class AgentsController : ControllerBase
 
             var self = agentId == Guid.Empty ? null : await _agentRepository.GetByIdAsync(agentId, cancellationToken);
 
-            return Ok(new PelmeTro.Shared.DTOs.PagedResultDto<AgentResponseDto>
+            return Ok(new PagedResultDto<AgentResponseDto>
             {
                 Items = self is not null ? new List<AgentResponseDto>(1) { _agentMapper.ToResponseDto(self) } : new List<AgentResponseDto>(),
                 TotalCount = self is not null ? 1 : 0,
@@ -235,7 +235,7 @@ public class AgentsController : ControllerBase
         var paged = all.Skip((page - 1) * pageSize).Take(pageSize).ToList();
         var items = paged.Select(_agentMapper.ToResponseDto).ToList();
 
-        var result = new PelmeTro.Shared.DTOs.PagedResultDto<AgentResponseDto>
+        var result = new PagedResultDto<AgentResponseDto>
         {
             Items = items,
             TotalCount = totalCount,

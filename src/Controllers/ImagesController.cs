@@ -113,7 +113,7 @@ public class ImagesController : ControllerBase
         return NoContent();
     }
 
-    private async Task<Domain.Entities.Agent?> GetAuthenticatedAgentAsync()
+    private async Task<Agent?> GetAuthenticatedAgentAsync()
     {
         var authHeader = Request.Headers.Authorization.FirstOrDefault();
         if (string.IsNullOrWhiteSpace(authHeader) || !authHeader.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase))

@@ -16,7 +16,7 @@ namespace PelmeTro.API.Controllers;
 /// </summary>
 [ApiController]
 [Route("api/agent/rooms")]
-[Microsoft.AspNetCore.Http.Tags("RoomsAgent")]
+[Tags("RoomsAgent")]
 [A2AAuthenticate]
 public class RoomsAgentController : ControllerBase
 {

@@ -14,7 +14,7 @@ namespace PelmeTro.API.Controllers;
 /// </summary>
 [ApiController]
 [Route("api/rooms")]
-[Microsoft.AspNetCore.Http.Tags("Rooms")]
+[Tags("Rooms")]
 public class RoomsController : ControllerBase
 {
     private readonly IRoomService _roomService;

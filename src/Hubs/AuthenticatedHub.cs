@@ -85,7 +85,7 @@ public abstract class AuthenticatedHub : Hub
 
     private void Log(string method, string message)
     {
-        Context.GetHttpContext()?.RequestServices.GetService<Microsoft.Extensions.Logging.ILogger<AuthenticatedHub>>()
+        Context.GetHttpContext()?.RequestServices.GetService<ILogger<AuthenticatedHub>>()
             ?.LogWarning("AuthenticatedHub.{Method}: {Message}", method, message);
     }
 
@@ -111,7 +111,7 @@ public abstract class AuthenticatedHub : Hub
     /// Zapamiętuje preferowany język wyłącznie dla połączeń o ustalonej tożsamości
     /// (JWT agenta albo fallback developerski) — nigdy dla signału od anonima.
     /// </summary>
-    private static void StoreLanguage(Microsoft.AspNetCore.Http.HttpContext http, Agent agent)
+    private static void StoreLanguage(HttpContext http, Agent agent)
     {
         var header = http.Request.Headers.AcceptLanguage.FirstOrDefault();
         if (string.IsNullOrWhiteSpace(header)) return;

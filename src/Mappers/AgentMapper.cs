@@ -28,7 +28,7 @@ public class AgentMapper : IAgentMapper
             CreatedAt = agent.CreatedAt,
             UpdatedAt = agent.UpdatedAt,
             ProxiesCount = agent.Proxies?.Count ?? 0,
-            UnreadMessagesCount = agent.Messages?.Count(m => !m.IsRead && m.Direction == Shared.DTOs.MessageDirection.Incoming) ?? 0,
+            UnreadMessagesCount = agent.Messages?.Count(m => !m.IsRead && m.Direction == MessageDirection.Incoming) ?? 0,
             LastSeen = agent.LastSeen,
             IsOnline = agent.IsOnline,
             PrincipalLastSeen = agent.PrincipalLastSeen,

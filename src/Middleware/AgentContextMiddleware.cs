@@ -61,7 +61,7 @@ public sealed class AgentContextMiddleware
             if (resolved is not null) return resolved;
         }
 
-        var env = context.RequestServices.GetService<Microsoft.Extensions.Hosting.IHostEnvironment>();
+        var env = context.RequestServices.GetService<IHostEnvironment>();
         if (env is not null && !env.IsProduction()
             && context.Request.Query.TryGetValue("agentId", out var queryId)
             && Guid.TryParse(queryId.ToString(), out var agentId)

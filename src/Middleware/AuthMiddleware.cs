@@ -32,7 +32,7 @@ public class AuthMiddleware
     {
         // Доменная аутентификация (проверка подписи JWT) действует только в production.
         // Вне production пропускаем общую проверку токена.
-        var env = context.RequestServices.GetService<Microsoft.Extensions.Hosting.IHostEnvironment>();
+        var env = context.RequestServices.GetService<IHostEnvironment>();
         if (env is not null && !env.IsProduction())
         {
             await _next(context);
@@ -106,7 +106,7 @@ public class AuthMiddleware
     /// </summary>
     internal static async Task<Agent?> ValidateJwtAndGetAgent(string token, IServiceProvider services)
     {
-        var log = services.GetService<Microsoft.Extensions.Logging.ILogger<AuthMiddleware>>();
+        var log = services.GetService<ILogger<AuthMiddleware>>();
         try
         {
             var authPort = services.GetRequiredService<IAuthPort>();

@@ -831,8 +831,8 @@ public partial class HandshakeService : IHandshakeService, IHandshakeResponseSen
             if (dto == null) _logger.LogWarning("[INVITE] Визитка контрагента null: {Url}", cybercardUrl);
             return dto == null
                 ? new Cybercard { AgentUrl = targetUrl, PrincipalName = targetUrl }
-                : System.Text.Json.JsonSerializer.Deserialize<Cybercard>(
-                    System.Text.Json.JsonSerializer.Serialize(dto)) ?? new Cybercard();
+                : JsonSerializer.Deserialize<Cybercard>(
+                    JsonSerializer.Serialize(dto)) ?? new Cybercard();
         }
         catch (Exception ex)
         {

@@ -10,7 +10,7 @@ namespace PelmeTro.API.Services;
 
 /// <summary>
 /// Строит обработчик запросов для ЛОКАЛЬНОГО агента: агент ищется по <c>BaseUrl</c>
-/// из конфигурации, обработка идёт через <see cref="PelmeTro.Communication.Core.AgentInvokeDispatcher"/>.
+/// из конфигурации, обработка идёт через <see cref="AgentInvokeDispatcher"/>.
 /// </summary>
 public sealed class LocalAgentDispatcherFactory : IRequestDispatcherFactory
 {
@@ -19,7 +19,7 @@ public sealed class LocalAgentDispatcherFactory : IRequestDispatcherFactory
     private readonly ICommunicator _communicator;
     private readonly IRoomService _rooms;
     private readonly IConfiguration _configuration;
-    private readonly ILogger<PelmeTro.Communication.Core.AgentInvokeDispatcher> _logger;
+    private readonly ILogger<AgentInvokeDispatcher> _logger;
     private readonly IHandshakeResponseSender _responseSender;
 
     public LocalAgentDispatcherFactory(
@@ -28,7 +28,7 @@ public sealed class LocalAgentDispatcherFactory : IRequestDispatcherFactory
         ICommunicator communicator,
         IRoomService rooms,
         IConfiguration configuration,
-        ILogger<PelmeTro.Communication.Core.AgentInvokeDispatcher> logger,
+        ILogger<AgentInvokeDispatcher> logger,
         IHandshakeResponseSender responseSender)
     {
         _agents = agents;
@@ -40,7 +40,7 @@ public sealed class LocalAgentDispatcherFactory : IRequestDispatcherFactory
         _responseSender = responseSender;
     }
 
-    public async Task<PelmeTro.Domain.Abstractions.IRequestHandler?> CreateForLocalAgentAsync(CancellationToken cancellationToken = default)
+    public async Task<IRequestHandler?> CreateForLocalAgentAsync(CancellationToken cancellationToken = default)
     {
         // A missing BaseUrl is looked up as an empty string rather than causing an exception,
         // which in practice finds no agent and yields null.
@@ -48,7 +48,7 @@ public sealed class LocalAgentDispatcherFactory : IRequestDispatcherFactory
         var agent = await _agents.GetByUrlAsync(baseUrl, cancellationToken);
         // Without a DID the dispatcher cannot act for the agent, so no handler is created.
         if (agent == null || string.IsNullOrWhiteSpace(agent.Did)) return null;
-        return new PelmeTro.Communication.Core.AgentInvokeDispatcher(
+        return new AgentInvokeDispatcher(
             agent.Did, agent.Name, _handshake, _communicator, _logger, _rooms, null, _responseSender);
     }
 }

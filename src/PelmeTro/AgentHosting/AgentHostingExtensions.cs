@@ -212,11 +212,11 @@ public static class AgentHostingExtensions
         app.MapGet("/health", () =>
         {
             // Entry assembly can be null under some test hosts, so this assembly is used instead.
-            var entry = System.Reflection.Assembly.GetEntryAssembly()
+            var entry = Assembly.GetEntryAssembly()
                         ?? typeof(AgentHostingExtensions).Assembly;
             // Informational version first, then the assembly version, then "0.0.0", so the health
             // response always carries a version.
-            var version = entry.GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()?.InformationalVersion
+            var version = entry.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion
                           ?? entry.GetName().Version?.ToString()
                           ?? "0.0.0";
             return Results.Ok(new { status = "ok", version });
